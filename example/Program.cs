@@ -104,7 +104,7 @@ namespace LayoutHost
 
 			// The two layouts.
 			var form = new Form { Text = "LayoutHost - " + (locked ? "LockedMode" : "MixedMode"), Size = new Size(1280, 760) };
-			var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3 };
+			var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, CellBorderStyle = TableLayoutPanelCellBorderStyle.Single };
 			grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
 			grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
 			grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 280));
@@ -119,7 +119,6 @@ namespace LayoutHost
 				layout.Client.AddComponent(mode);
 				var pane = (ContainerWindow)layout.ContainerWindow;
 				pane.Dock = DockStyle.Fill;
-				pane.BorderStyle = BorderStyle.FixedSingle;
 				pane.Enter += (s, e) => activeLayout = layout;
 				pane.KeyNotHandled += (s, e) =>
 				{
@@ -129,6 +128,10 @@ namespace LayoutHost
 					}
 				};
 				grid.Controls.Add(pane);
+				pane.DragEnter += (s, e) => Console.Error.WriteLine($"DBG {name} enter ks={e.KeyState} eff={e.Effect} allowed={e.AllowedEffect} fmts={string.Join(",", e.Data.GetFormats())}");
+				pane.DragOver += (s, e) => { var dm = typeof(ModeBase).GetProperty("DragAndDropManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(mode); var t = dm.GetType().GetProperty("CurrentDropTarget", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dm); Console.Error.WriteLine($"DBG {name} over ks={e.KeyState} eff={e.Effect} target={t}"); };
+				pane.DragDrop += (s, e) => Console.Error.WriteLine($"DBG {name} drop ks={e.KeyState} eff={e.Effect} sel={string.Join(";", layout.Selection.ToArray().Select(i => i.Name + i.ClientPosition))}");
+				pane.DragLeave += (s, e) => Console.Error.WriteLine($"DBG {name} leave");
 				activeLayout ??= layout;
 			}
 
@@ -136,7 +139,6 @@ namespace LayoutHost
 			// drop of the selected variables.
 			var variableList = new ListBox { SelectionMode = SelectionMode.MultiExtended, Height = 150, Anchor = AnchorStyles.Left | AnchorStyles.Right };
 			variableList.Items.AddRange(variables.Variables.ToArray());
-			variableList.Format += (s, e) => e.Value = e.ListItem is IVaRecordedVariableInfo r ? $"{r.Name} ({r.FileName})" : ((IVaVariableInfo)e.ListItem).Name;
 			bool syncing = false;
 			variableList.SelectedIndexChanged += (s, e) =>
 			{
@@ -155,6 +157,15 @@ namespace LayoutHost
 				}
 				syncing = false;
 			};
+			variableList.MouseDown += (s, e) =>
+			{
+				int i = variableList.IndexFromPoint(e.Location);
+				if (e.Button == MouseButtons.Right && i >= 0 && !variableList.GetSelected(i))
+				{
+					variableList.ClearSelected();
+					variableList.SetSelected(i, true);
+				}
+			};
 			DragSource(variableList, DragDropEffects.Copy | DragDropEffects.Link, () =>
 			{
 				if (variableList.SelectedItems.Count == 0)
@@ -167,14 +178,15 @@ namespace LayoutHost
 			});
 
 			// Instrument selector: select an element and click on a layout, or drag it onto a layout.
-			var elementList = new ListBox { Height = 130, Anchor = AnchorStyles.Left | AnchorStyles.Right };
+			var elementList = new ListBox { Height = 130, FormattingEnabled = true, Anchor = AnchorStyles.Left | AnchorStyles.Right };
 			elementList.Items.AddRange(new object[] { gauge, display, lamp, text, table, label, bigGauge });
 			elementList.Format += (s, e) => e.Value = ((ILibraryElement)e.ListItem).DisplayName
 				+ (selector.FavoriteInstruments.Contains((ILibraryElement)e.ListItem) ? "  (favourite)" : "")
 				+ (e.ListItem == bigGauge ? "  (My instruments)" : "");
 			elementList.SelectedIndexChanged += (s, e) => selector.SelectedElement = (ILibraryElement)elementList.SelectedItem;
-			selector.SelectedElementChanged += (s, e) => elementList.SelectedItem = selector.SelectedElement;
-			DragSource(elementList, DragDropEffects.Copy, () => elementList.SelectedItem is ILibraryElement el ? selector.CreateDragData(el) : null);
+			Action showSelected = () => elementList.SelectedIndex = selector.SelectedElement == null ? -1 : elementList.Items.IndexOf(selector.SelectedElement);
+			selector.SelectedElementChanged += (s, e) => showSelected();
+			DragSource(elementList, DragDropEffects.Copy, () => elementList.SelectedItem is ILibraryElement el ? selector.CreateDragData(el) : null, showSelected);
 			var pinned = new CheckBox { Text = "Pinned", AutoSize = true };
 			pinned.CheckedChanged += (s, e) => selector.SelectionPinned = pinned.Checked;
 			var showDropList = new CheckBox { Text = "Show drop list (ShowDefaultDropList)", AutoSize = true };
@@ -269,21 +281,22 @@ namespace LayoutHost
 			layout.AddInstrument(Connected(name + " Counter rec", new Rectangle(128, 168, 120, 32), Var("Counter", "run2.mf4")));
 			var group = new GroupInstrumentCore(name + " Group", new Rectangle(16, 280, 240, 64));
 			group.AddChild(new InstrumentCore(name + " Caption", new Rectangle(24, 288, 96, 24)));
-			group.AddChild(Connected(name + " Lamp", new Rectangle(136, 288, 32, 32), Var("Enabled")));
+			group.AddChild(Connected(name + " Lamp", new Rectangle(136, 288, 96, 32), Var("Enabled")));
 			layout.AddInstrument(group);
 		}
 
-		// Starts a drag of data() (when not null) once the mouse moves with a button held.
-		private static void DragSource(Control control, DragDropEffects effects, Func<object> data)
+		// Starts a drag of data() (when not null) once the mouse moves with a button held; dropped() runs after it.
+		private static void DragSource(Control control, DragDropEffects effects, Func<object> data, Action dropped = null)
 		{
 			Point down = Point.Empty;
 			control.MouseDown += (s, e) => down = e.Location;
 			control.MouseMove += (s, e) =>
 			{
-				Size drag = SystemInformation.DragSize;
+				Size drag = SystemInformation.DragSize; Console.Error.WriteLine($"DBG move {control.GetType().Name} {e.Button} {e.Location}");
 				if (e.Button != MouseButtons.None && (Math.Abs(e.X - down.X) > drag.Width || Math.Abs(e.Y - down.Y) > drag.Height) && data() is object d)
 				{
 					control.DoDragDrop(d, effects);
+					dropped?.Invoke();
 				}
 			};
 		}

@@ -91,7 +91,7 @@ public abstract partial class ModeBase
 		InstrumentClipboardData clipboardData = data.GetData(ClipboardDataFormats.InstrumentSelectionData) as InstrumentClipboardData;
 		if (clipboardData == null && data.GetData(ClipboardDataFormats.InstrumentSelectionReference) is DragDataMergerInstrumentSelectionReference reference && (data as IClipboardDataContainer)?.DraggingStartContainer is InstrumentManager startContainer)
 		{
-			DragDataMergerInstrumentSelection merger = new DragDataMergerInstrumentSelection(startContainer, StateReference.ButtonDownPoint);
+			DragDataMergerInstrumentSelection merger = new DragDataMergerInstrumentSelection(startContainer, Point.Empty);
 			foreach (object instrument in (object[])reference.Data)
 			{
 				merger.Append(instrument);

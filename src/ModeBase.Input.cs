@@ -113,7 +113,7 @@ public abstract partial class ModeBase
 		case Constants.WM_MOUSEMOVE:
 		{
 			StateReference.MouseMovePoint = point;
-			if (!StateReference.LBDown)
+			if (!StateReference.LBDown || (e.MouseButton & MouseButtons.Left) == MouseButtons.None)
 			{
 				InstrumentCore instrument = QueryHitPointEx(contentPoint, out InstrRegionType region) as InstrumentCore;
 				StateReference.MouseHoverInstrument = instrument;
@@ -375,12 +375,29 @@ public abstract partial class ModeBase
 	/// Changes the selection for a mouse down (<paramref name="mouseDown"/>) or a click on an
 	/// instrument as the process control's rules say.
 	/// </summary>
+	/// <remarks>
+	/// The rules speak of the parts of an instrument (irt* regions), the modes of what a hit does
+	/// (I* and S* regions): a grabber is the instrument's grabber, a body its region, a resize handle
+	/// its border.
+	/// </remarks>
 	internal void QueryAndSelectInstrument(InstrumentCore ic, bool shiftPressed, bool ctrlPressed, InstrRegionType region, MouseButtons button, bool mouseDown)
 	{
 		InstrumentationProcessControl rules = Rules;
 		if (rules == null)
 		{
 			return;
+		}
+		if (region == InstrRegionType.IGrabber)
+		{
+			region = InstrRegionType.irtGrabber;
+		}
+		else if (region == InstrRegionType.IBody || region == InstrRegionType.SBody)
+		{
+			region = InstrRegionType.irtRegion;
+		}
+		else if (IsResizeBorderRegion(region))
+		{
+			region = InstrRegionType.irtBorder;
 		}
 		bool deselectable = mouseDown ? rules.IsDeselectableByMouseDown(ic, shiftPressed, ctrlPressed, region, button) : rules.IsDeselectableByMouseClick(ic, shiftPressed, ctrlPressed, region, button);
 		bool selectable = mouseDown ? rules.IsSelectableByMouseDown(ic, shiftPressed, ctrlPressed, region, button) : rules.IsSelectableByMouseClick(ic, shiftPressed, ctrlPressed, region, button);

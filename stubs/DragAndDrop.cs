@@ -105,6 +105,11 @@ namespace torneTec.Visualization.DragAndDrop
 		/// </summary>
 		public static void DoDragDrop(Control control, IDragDataProvider[] providers)
 		{
+			// Mono keeps delivering mouse moves to the source while a drag runs; a second drag must not start inside it.
+			if (IsDragging)
+			{
+				return;
+			}
 			var container = new ClipboardDataContainer();
 			var mergers = new Dictionary<string, IDragDataMerger>();
 			var variables = new VaVariableInfos();
@@ -161,8 +166,33 @@ namespace torneTec.Visualization.DragAndDrop
 			{
 				return;
 			}
-			control.DoDragDrop(container, DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link | DragDropEffects.Scroll);
+			IsDragging = true;
+			try
+			{
+				LastEffect = control.DoDragDrop(container, DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link | DragDropEffects.Scroll);
+				if (LastEffect != DragDropEffects.None && Type.GetType("Mono.Runtime") != null)
+				{
+					// Mono's X11 drag may return before the target has handled the drop message; let it arrive
+					// before the caller cleans up its drag state.
+					DateTime until = DateTime.UtcNow.AddMilliseconds(300);
+					while (DateTime.UtcNow < until)
+					{
+						Application.DoEvents();
+						System.Threading.Thread.Sleep(10);
+					}
+				}
+			}
+			finally
+			{
+				IsDragging = false;
+			}
 		}
+
+		/// <summary>True while DoDragDrop runs.</summary>
+		public static bool IsDragging { get; private set; }
+
+		/// <summary>The effect the last drag of DoDragDrop ended with.</summary>
+		public static DragDropEffects LastEffect { get; private set; }
 	}
 
 	/// <summary>Collects the objects of one drag format; the subclass writes them into the data object.</summary>

@@ -915,12 +915,16 @@ namespace torneTec.Visualization.Instruments
 			owner.Container?.Invalidate();
 		}
 
-		/// <summary>Switches the recorded variables of file source (empty = the current data) to target (empty = current).</summary>
+		/// <summary>Switches the recorded variables of file source (empty = the current data) to target (empty = current).
+		/// As in src's SwitchDataSourceProvider, a variable without a file or with VaVariableCharacteristicRecordedSignal
+		/// belongs to the current data.</summary>
 		public void SwitchVariables(string source, string target)
 		{
 			foreach (VaRecordedVariableInfo recorded in Connected.OfType<VaRecordedVariableInfo>())
 			{
-				if ((recorded.FileName ?? string.Empty) == (source ?? string.Empty))
+				string current = recorded.VariableCharacteristics == VaVariableCharacteristicsConstants.VaVariableCharacteristicRecordedSignal
+					? string.Empty : recorded.FileName ?? string.Empty;
+				if (current == (source ?? string.Empty))
 				{
 					recorded.FileName = target ?? string.Empty;
 				}

@@ -891,6 +891,8 @@ namespace torneTec.Visualization
 		private readonly Timer valueTimer;
 		private string shownValues = string.Empty;
 		private int lastDragKeyState;
+		private int mouseDispatchDepth;
+		private bool dragOverPane;
 
 		public ContainerWindow(InstrumentManager layout)
 		{
@@ -971,9 +973,35 @@ namespace torneTec.Visualization
 
 		// Mono hands drag events KeyState 0 even while a button is held; the drop code reads the buttons and
 		// modifier keys from KeyState, so the pane fills it in (a drop keeps the state of the last drag over).
-		protected override void OnDragEnter(DragEventArgs e) => RaiseWithKeyState(e, false, base.OnDragEnter);
-		protected override void OnDragOver(DragEventArgs e) => RaiseWithKeyState(e, false, base.OnDragOver);
-		protected override void OnDragDrop(DragEventArgs e) => RaiseWithKeyState(e, true, base.OnDragDrop);
+		protected override void OnDragEnter(DragEventArgs e)
+		{
+			dragOverPane = true;
+			RaiseWithKeyState(e, false, base.OnDragEnter);
+		}
+
+		protected override void OnDragOver(DragEventArgs e)
+		{
+			dragOverPane = true;
+			RaiseWithKeyState(e, false, base.OnDragOver);
+		}
+
+		protected override void OnDragDrop(DragEventArgs e)
+		{
+			try
+			{
+				RaiseWithKeyState(e, true, base.OnDragDrop);
+			}
+			finally
+			{
+				dragOverPane = false;
+			}
+		}
+
+		protected override void OnDragLeave(EventArgs e)
+		{
+			dragOverPane = false;
+			base.OnDragLeave(e);
+		}
 
 		private void RaiseWithKeyState(DragEventArgs e, bool drop, Action<DragEventArgs> raise)
 		{
@@ -1058,13 +1086,13 @@ namespace torneTec.Visualization
 			switch (e.Button)
 			{
 				case MouseButtons.Left:
-					DispatchMessage(doubleClick ? WM_LBUTTONDBLCLK : WM_LBUTTONDOWN, e.Location, e.Button);
+					DispatchMouse(doubleClick ? WM_LBUTTONDBLCLK : WM_LBUTTONDOWN, e);
 					break;
 				case MouseButtons.Right:
-					DispatchMessage(doubleClick ? WM_RBUTTONDBLCLK : WM_RBUTTONDOWN, e.Location, e.Button);
+					DispatchMouse(doubleClick ? WM_RBUTTONDBLCLK : WM_RBUTTONDOWN, e);
 					break;
 				case MouseButtons.Middle:
-					DispatchMessage(doubleClick ? WM_MBUTTONDBLCLK : WM_MBUTTONDOWN, e.Location, e.Button);
+					DispatchMouse(doubleClick ? WM_MBUTTONDBLCLK : WM_MBUTTONDOWN, e);
 					break;
 			}
 		}
@@ -1075,14 +1103,14 @@ namespace torneTec.Visualization
 			switch (e.Button)
 			{
 				case MouseButtons.Left:
-					DispatchMessage(WM_LBUTTONUP, e.Location, e.Button);
+					DispatchMouse(WM_LBUTTONUP, e);
 					break;
 				case MouseButtons.Right:
-					DispatchMessage(WM_RBUTTONUP, e.Location, e.Button);
-					DispatchMessage(WM_CONTEXTMENU, e.Location, e.Button);
+					DispatchMouse(WM_RBUTTONUP, e);
+					DispatchMouse(WM_CONTEXTMENU, e);
 					break;
 				case MouseButtons.Middle:
-					DispatchMessage(WM_MBUTTONUP, e.Location, e.Button);
+					DispatchMouse(WM_MBUTTONUP, e);
 					break;
 			}
 		}
@@ -1090,7 +1118,27 @@ namespace torneTec.Visualization
 		protected override void OnMouseMove(MouseEventArgs e)
 		{
 			base.OnMouseMove(e);
-			DispatchMessage(WM_MOUSEMOVE, e.Location, e.Button);
+			DispatchMouse(WM_MOUSEMOVE, e);
+		}
+
+		/// <summary>Mouse messages go to the mode with the modifier keys (as Win32's MK_SHIFT/MK_CONTROL). None while the
+		/// mode is still handling one (a drag started from it runs a modal loop that Mono feeds with mouse messages,
+		/// Windows does not) or while a drag is over the pane.</summary>
+		private void DispatchMouse(int msg, MouseEventArgs e)
+		{
+			if (mouseDispatchDepth > 0 || dragOverPane)
+			{
+				return;
+			}
+			mouseDispatchDepth++;
+			try
+			{
+				DispatchMessage(msg, e.Location, e.Button, ModifierKeys);
+			}
+			finally
+			{
+				mouseDispatchDepth--;
+			}
 		}
 
 		protected override void OnLostFocus(EventArgs e)

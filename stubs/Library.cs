@@ -83,6 +83,11 @@ namespace torneTec.Visualization
 			}
 			string name = DisplayName + " " + (HighestNumber(container.ToplevelInstruments) + 1);
 			InstrumentCore instrument = Connectable ? new ConnectableInstrument(name, rect) : new InstrumentCore(name, rect);
+			if (Connectable)
+			{
+				instrument.InstrumentAttributes = new InstrumentAttributes(MaxConnections, supportsChangeType: true,
+					mainVariable: SupportedCharacteristics, characteristics: SupportedCharacteristics, dataTypes: SupportedDataTypes);
+			}
 			container.AddInstrument(instrument);
 			return instrument;
 		}

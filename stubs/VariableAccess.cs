@@ -42,7 +42,7 @@ namespace torneTec.Common.VariableAccessLib
 	public class VaRecordedVariableInfo : VaVariableInfo, IVaRecordedVariableInfo
 	{
 		public VaRecordedVariableInfo(string name, int dataType, object value, string fileName)
-			: base(name, dataType, VaVariableCharacteristicsConstants.VaVariableCharacteristicRecordedSignal, value)
+			: base(name, dataType, VaVariableCharacteristicsConstants.vaScalarVariable, value)
 		{
 			FileName = fileName;
 		}
@@ -193,7 +193,7 @@ namespace torneTec.Common.VariableAccessLib
 
 		public void FillDataObject(IVaVariableInfos variables, object dataObject)
 		{
-			if (variables == null || variables.Count == 0 || !(dataObject is IDataObject data))
+			if (variables == null || !(dataObject is IDataObject data))
 			{
 				return;
 			}
@@ -233,7 +233,8 @@ namespace torneTec.Common.VariableAccessLib
 
 		public void SelectVariables(IVaVariableInfos variables)
 		{
-			var wanted = variables == null ? new List<IVaVariableInfo>() : variables.Select(Resolve).Distinct().ToList();
+			// only the browser's own variables can be selected in it
+			var wanted = variables == null ? new List<IVaVariableInfo>() : variables.Select(Resolve).Where(Variables.Contains).Distinct().ToList();
 			if (wanted.SequenceEqual(SelectedVariables))
 			{
 				return;
