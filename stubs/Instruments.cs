@@ -240,6 +240,7 @@ namespace torneTec.Visualization
 			{
 				layout?.RemoveToplevel(this);
 			}
+			layout?.RecordDeletion(this);
 			deleted = true;
 			layout?.Invalidate();
 		}

@@ -626,6 +626,12 @@ namespace torneTec.Visualization
 
 		private UndoStack ActiveRecording => UseUndoStack && recording.Count > 0 ? recording[recording.Count - 1] : null;
 
+		/// <summary>A deleted instrument is its own undo item.</summary>
+		internal void RecordDeletion(InstrumentCore ic)
+		{
+			ActiveRecording?.Add(ic);
+		}
+
 		private void RecordCreation(InstrumentCore ic)
 		{
 			ActiveRecording?.Add(new InstrumentCreateObject(this, ic));
