@@ -117,9 +117,15 @@ namespace LayoutHost
 				layout.Client.AddComponent(new EventSourceConfiguration());
 				ModeBase mode = locked ? new LockedMode() : new MixedMode();
 				layout.Client.AddComponent(mode);
+				// ModeBase registers one IValueWriteContextMenuProvider per mode; the focused layout's is the registered one.
+				var valueWrite = ServiceProvider.GetServiceFromServiceProvider<IValueWriteContextMenuProvider>();
 				var pane = (ContainerWindow)layout.ContainerWindow;
 				pane.Dock = DockStyle.Fill;
-				pane.Enter += (s, e) => activeLayout = layout;
+				pane.Enter += (s, e) =>
+				{
+					activeLayout = layout;
+					ServiceProvider.AddService(valueWrite);
+				};
 				pane.KeyNotHandled += (s, e) =>
 				{
 					if (Bindings.TryGetValue(e.KeyData, out string command))
@@ -128,10 +134,6 @@ namespace LayoutHost
 					}
 				};
 				grid.Controls.Add(pane);
-				pane.DragEnter += (s, e) => Console.Error.WriteLine($"DBG {name} enter ks={e.KeyState} eff={e.Effect} allowed={e.AllowedEffect} fmts={string.Join(",", e.Data.GetFormats())}");
-				pane.DragOver += (s, e) => { var dm = typeof(ModeBase).GetProperty("DragAndDropManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(mode); var t = dm.GetType().GetProperty("CurrentDropTarget", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dm); Console.Error.WriteLine($"DBG {name} over ks={e.KeyState} eff={e.Effect} target={t}"); };
-				pane.DragDrop += (s, e) => Console.Error.WriteLine($"DBG {name} drop ks={e.KeyState} eff={e.Effect} sel={string.Join(";", layout.Selection.ToArray().Select(i => i.Name + i.ClientPosition))}");
-				pane.DragLeave += (s, e) => Console.Error.WriteLine($"DBG {name} leave");
 				activeLayout ??= layout;
 			}
 
@@ -292,7 +294,7 @@ namespace LayoutHost
 			control.MouseDown += (s, e) => down = e.Location;
 			control.MouseMove += (s, e) =>
 			{
-				Size drag = SystemInformation.DragSize; Console.Error.WriteLine($"DBG move {control.GetType().Name} {e.Button} {e.Location}");
+				Size drag = SystemInformation.DragSize;
 				if (e.Button != MouseButtons.None && (Math.Abs(e.X - down.X) > drag.Width || Math.Abs(e.Y - down.Y) > drag.Height) && data() is object d)
 				{
 					control.DoDragDrop(d, effects);

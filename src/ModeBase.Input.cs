@@ -240,6 +240,7 @@ public abstract partial class ModeBase
 				}
 				ToolStripItem[] items = new ToolStripItem[menu.Items.Count];
 				menu.Items.CopyTo(items, 0);
+				menu.Items.Clear();
 				contextMenu.Items.AddRange(items);
 			}
 			StateReference.RBDown = false;

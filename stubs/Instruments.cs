@@ -909,9 +909,9 @@ namespace torneTec.Visualization.Instruments
 			{
 				return;
 			}
-			foreach (VaRecordedVariableInfo recorded in Connected.OfType<VaRecordedVariableInfo>())
+			foreach (VaRecordedVariableInfo recorded in Connected.OfType<VaRecordedVariableInfo>().ToList())
 			{
-				recorded.FileName = target;
+				Switch(recorded, target);
 			}
 			owner.Container?.Invalidate();
 		}
@@ -921,16 +921,30 @@ namespace torneTec.Visualization.Instruments
 		/// belongs to the current data.</summary>
 		public void SwitchVariables(string source, string target)
 		{
-			foreach (VaRecordedVariableInfo recorded in Connected.OfType<VaRecordedVariableInfo>())
+			foreach (VaRecordedVariableInfo recorded in Connected.OfType<VaRecordedVariableInfo>().ToList())
 			{
 				string current = recorded.VariableCharacteristics == VaVariableCharacteristicsConstants.VaVariableCharacteristicRecordedSignal
 					? string.Empty : recorded.FileName ?? string.Empty;
 				if (current == (source ?? string.Empty))
 				{
-					recorded.FileName = target ?? string.Empty;
+					Switch(recorded, target ?? string.Empty);
 				}
 			}
 			owner.Container?.Invalidate();
+		}
+
+		/// <summary>Connects the browser's variable of the same name recorded in target (a new one if it has none) in place
+		/// of recorded; the shared variable itself keeps its file.</summary>
+		private void Switch(VaRecordedVariableInfo recorded, string target)
+		{
+			IVaVariableInfo replacement = (ServiceProvider.GetServiceFromServiceProvider<IVaVariableAccessManager>() as VariableAccessManager)?.Variables
+				.FirstOrDefault(v => v.Name == recorded.Name && (v as IVaRecordedVariableInfo)?.FileName == target)
+				?? new VaRecordedVariableInfo(recorded.Name, recorded.DataType, recorded.Value, target);
+			Connected[Connected.IndexOf(recorded)] = replacement;
+			if (Selected.Contains(recorded))
+			{
+				Selected[Selected.IndexOf(recorded)] = replacement;
+			}
 		}
 	}
 

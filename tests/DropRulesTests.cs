@@ -202,9 +202,14 @@ namespace UipBase.Tests
 			Dnd.Drop(host.Window, host.Selector.CreateDragData(host.Lamp), 1, 304, 152, DragDropEffects.Copy);
 			Assert.Same(host.Lamp, host.Selector.SelectedElement);
 			host.Selector.ShowDefaultDropList = true;
-			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Speed")), 1, 400, 304, Dnd.Browser);
+			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Speed", "run1.mf4"), host.Var("Speed", "run2.mf4")), 1, 400, 304, Dnd.Browser);
+			Dnd.Menu().Items[2].PerformClick();
+			DataObject generation = new DataObject(ClipboardDataFormats.LayoutGenerationData, new[] { new LayoutGenerationDragDropInfo("Gauge", host.Gauge, 1) });
+			host.Variables.FillDataObject(Vars(), generation);
+			Dnd.Drop(host.Window, generation, 1, 96, 96, DragDropEffects.Copy);
 			Dnd.Menu().Items[0].PerformClick();
-			Assert.Equal(new[] { "Gauge 1 232,142 Speed", "Lamp 1 368,176 ", "Gauge 2 432,296 Speed" }, Dnd.Describe(host.Layout).Skip(1));
+			Assert.Equal(new[] { "Gauge 1 232,142 Speed", "Lamp 1 368,176 ", "Lamp 2 480,344 Speed@run1.mf4", "Lamp 3 520,344 Speed@run2.mf4", "Gauge 2 176,136 " },
+				Dnd.Describe(host.Layout).Skip(1));
 		}
 	}
 }
