@@ -40,7 +40,7 @@ namespace torneTec.Visualization.Layouter
                     }
                     else
                     {
-                        foreach (var variable in connectableInstrument.ConnectionObject.ConnectedVariables)
+                        foreach (var variable in connectableInstrument.ConnectionObject.SelectedVariables)
                         {
                             variables.Add(variable);
                         }

@@ -108,7 +108,7 @@ namespace torneTec.Visualization.Layouter
     {
       IDropTarget dropTarget;
       InstrRegionType rt;
-      dropTarget = (uipMode.QueryHitPointEx(point, out rt) as IDropTarget);
+      dropTarget = (uipMode.QueryHitPointEx(Point.Add(point, new Size(uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset)), out rt) as IDropTarget); // client point + scroll = layout point
 
       // A drop target is found
       if (dropTarget != null)
@@ -633,7 +633,7 @@ namespace torneTec.Visualization.Layouter
           InstrumentCore hit;
           InstrRegionType rt;
           //Item dropped above instrument with active ICA
-          hit = uipMode.QueryHitPointEx(p, out rt) as InstrumentCore;
+          hit = uipMode.QueryHitPointEx(Point.Add(p, new Size(uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset)), out rt) as InstrumentCore; // client point + scroll = layout point
           
           if (hit != null &&  !IsDropTargetData(e) &&
           ConnectionAssignmentManager.IsAssignmentPossible(hit))

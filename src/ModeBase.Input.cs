@@ -148,7 +148,7 @@ public abstract partial class ModeBase
 			{
 				DragAndDropManager.StartDrag(StateReference.ButtonDownPoint, downRegion, downInstrument);
 			}
-			else if (downRegion == InstrRegionType.IGrabber || (downRegion == InstrRegionType.IBody && downInstrument.IsSelected()))
+			else if (downRegion == InstrRegionType.IGrabber)
 			{
 				OnBeforeDragStart(downInstrument);
 				DragAndDropManager.StartDrag(StateReference.ButtonDownPoint, (downInstrument is GroupInstrumentCore) ? InstrRegionType.GroupInstrument : InstrRegionType.Instrument, downInstrument);

@@ -35,6 +35,8 @@ public abstract partial class ModeBase : IUserInputProcessor, IClientComponent, 
 
 	private ISwitchDataSourceProvider switchDataSourceProvider;
 
+	private IValueWriteContextMenuProvider valueWriteContextMenuProvider;
+
 	/// <summary>
 	/// Raised when dropped variables cannot be applied (no default instrument); a handler returns true
 	/// when it has dealt with them.
@@ -72,7 +74,11 @@ public abstract partial class ModeBase : IUserInputProcessor, IClientComponent, 
 				KillScrollingTimer();
 				DragAndDropManager.UnregisterFromEvents();
 				Container_Int.DragDataProviderInstrument = null;
-				ServiceProvider.RemoveService<IValueWriteContextMenuProvider>();
+				// Another layout's mode may have registered its provider since.
+				if (GetServiceFromServiceProvider<IValueWriteContextMenuProvider>() == valueWriteContextMenuProvider)
+				{
+					ServiceProvider.RemoveService<IValueWriteContextMenuProvider>();
+				}
 				DragAndDropManager = null;
 			}
 			container = value;
@@ -86,7 +92,8 @@ public abstract partial class ModeBase : IUserInputProcessor, IClientComponent, 
 			DragAndDropManager = new DragAndDropManager(this);
 			DragAndDropManager.RegisterForEvents();
 			Container_Int.DragDataProviderInstrument = DragAndDropManager;
-			ServiceProvider.AddService<IValueWriteContextMenuProvider>(new ValueWriteContextMenuProvider(this));
+			valueWriteContextMenuProvider = new ValueWriteContextMenuProvider(this);
+			ServiceProvider.AddService<IValueWriteContextMenuProvider>(valueWriteContextMenuProvider);
 		}
 	}
 

@@ -13,7 +13,6 @@ using Xunit;
 
 namespace UipBase.Tests
 {
-	/// <summary>Drag data as the host builds it, sent through the layout pane's drag events, and the menus a drop shows.</summary>
 	internal static class Dnd
 	{
 		public const DragDropEffects All = DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link | DragDropEffects.Scroll;
@@ -44,7 +43,6 @@ namespace UipBase.Tests
 			return effect;
 		}
 
-		/// <summary>The variable browser's drag data.</summary>
 		public static ClipboardDataContainer Variables(TestHost host, params IVaVariableInfo[] variables)
 		{
 			ClipboardDataContainer data = new ClipboardDataContainer();
@@ -52,7 +50,6 @@ namespace UipBase.Tests
 			return data;
 		}
 
-		/// <summary>A drag of instruments as DragDataManager.DoDragDrop fills it from their layout's DragDataProviderInstrument.</summary>
 		public static ClipboardDataContainer Instruments(params InstrumentCore[] instruments)
 		{
 			ClipboardDataContainer data = new ClipboardDataContainer();
@@ -75,7 +72,6 @@ namespace UipBase.Tests
 			}
 		}
 
-		/// <summary>The menu shown last (Mono's ToolStripManager keeps every tool strip).</summary>
 		public static ContextMenuStrip Menu() => Strips().LastOrDefault();
 
 		public static void CloseMenus() => Strips().ToList().ForEach(m => m.Close());
@@ -85,7 +81,6 @@ namespace UipBase.Tests
 
 		public static ToolStripItem Item(ToolStripItemCollection items, string text) => items.Cast<ToolStripItem>().Single(i => i.Text == text);
 
-		/// <summary>"name x,y variables" of every instrument of a layout.</summary>
 		public static string[] Describe(InstrumentManager layout) => layout.AllInstruments.Select(i => $"{i.Name} {i.ClientPosition.X},{i.ClientPosition.Y} "
 			+ string.Join("+", ((i as IConnectableInstrument)?.ConnectionObject.ConnectedVariables ?? new VaVariableInfos())
 				.Select(v => v.Name + (v is IVaRecordedVariableInfo r ? "@" + r.FileName : "")))).ToArray();
@@ -101,15 +96,16 @@ namespace UipBase.Tests
 			using var host = new TestHost();
 			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Speed")), 1, 200, 150, Dnd.Browser);
 			Assert.Equal(new[] { "Gauge 1 152,102 Speed" }, Dnd.Describe(host.Layout));
+			host.Selector.FavoriteInstruments.Add(new LibraryElement("Bar", new Size(64, 16), maxConnections: 2));
 			host.Selector.ShowDefaultDropList = true;
-			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Speed", "run1.mf4"), host.Var("Speed", "run2.mf4")), 1, 400, 304, Dnd.Browser);
+			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Speed"), host.Var("Speed", "run1.mf4"), host.Var("Speed", "run2.mf4")), 1, 400, 304, Dnd.Browser);
 			ContextMenuStrip list = Dnd.Menu();
-			Assert.Equal(new[] { "Gauge", "", "Lamp", "", Resources.TOOLSTRIP_DONT_SHOW_AGAIN }, Dnd.Texts(list.Items));
+			Assert.Equal(new[] { "Gauge", "", "Bar", "Lamp", "", Resources.TOOLSTRIP_DONT_SHOW_AGAIN }, Dnd.Texts(list.Items));
 			Assert.True(list.Items[0].Font.Bold);
-			list.Items[4].PerformClick();
+			list.Items[5].PerformClick();
 			Assert.False(host.Selector.ShowDefaultDropList);
 			list.Items[2].PerformClick();
-			Assert.Equal(new[] { "Gauge 1 152,102 Speed", "Lamp 1 400,304 Speed@run1.mf4", "Lamp 2 440,304 Speed@run2.mf4" }, Dnd.Describe(host.Layout));
+			Assert.Equal(new[] { "Gauge 1 152,102 Speed", "Bar 1 400,304 Speed+Speed@run1.mf4", "Bar 2 472,304 Speed@run2.mf4" }, Dnd.Describe(host.Layout));
 		}
 
 		[Fact] // Job 12: right-drops open ContextMenuAction or the instrument's items with ContextMenuDropOnInstrument; a drop on an instrument connects

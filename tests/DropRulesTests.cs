@@ -25,16 +25,16 @@ namespace UipBase.Tests
 			var dm = host.Mode.DragAndDropManager;
 			LibraryElement bar = new LibraryElement("Bar", new Size(64, 16), maxConnections: 2);
 			host.Library.DefaultByDataType[VaDataType.Int] = bar;
-			IVaVariableInfo speed = host.Var("Speed"), counter = host.Var("Counter");
-			IVaVariableInfo counter2 = new VaVariableInfo("Counter2", VaDataType.Int, VaVariableCharacteristicsConstants.vaScalarVariable, 0);
+			IVaVariableInfo speed = host.Var("Speed");
+			IVaVariableInfo[] ints = Enumerable.Range(0, 3).Select(i => new VaVariableInfo("I" + i, VaDataType.Int, VaVariableCharacteristicsConstants.vaScalarVariable, i)).ToArray();
 			Assert.Same(host.Gauge, dm.GetDefaultInstrument(Vars(speed, host.Var("Speed", "run1.mf4"), host.Var("Speed", "run2.mf4"))));
-			Assert.Same(bar, dm.GetDefaultInstrument(Vars(counter, counter2)));
-			Assert.Null(dm.GetDefaultInstrument(Vars(counter, counter2, counter)));
-			Assert.Null(dm.GetDefaultInstrument(Vars(speed, counter)));
+			Assert.Same(bar, dm.GetDefaultInstrument(Vars(ints[0], ints[1])));
+			Assert.Null(dm.GetDefaultInstrument(Vars(ints)));
+			Assert.Null(dm.GetDefaultInstrument(Vars(speed, ints[0])));
 			Assert.Null(dm.GetDefaultInstrument(Vars(host.Var("Enabled"), speed)));
 			Assert.Null(dm.GetDefaultInstrument(Vars()));
 			bar.SetRequiredArrayInstrument("Table");
-			Assert.Same(bar, dm.GetDefaultInstrument(Vars(counter, counter2, counter)));
+			Assert.Same(bar, dm.GetDefaultInstrument(Vars(ints)));
 		}
 
 		[Fact] // Jobs 11/12: the drop list offers the default first and the favourites that fit; "Always" (right button) toggles ShowDefaultDropList
@@ -127,7 +127,7 @@ namespace UipBase.Tests
 			Assert.Same(a, dm.CurrentDropTarget);
 			Assert.Equal(DragDropEffects.Link, Dnd.Over(host.Window, speed, 1, 150, 150, Dnd.Browser, enter: false));
 			Assert.Same(dm.ContainerDropTarget, dm.CurrentDropTarget);
-			Assert.Equal(DragDropEffects.Move, Dnd.Over(host.Window, instruments.Data, 1, 220, 40, Dnd.All, enter: false));
+			Assert.Equal(DragDropEffects.Move, Dnd.Over(host.Window, instruments.Data, 1, 220, 40));
 			Assert.Same(dm.ContainerDropTarget, dm.CurrentDropTarget);
 			Dnd.Drop(host.Window, speed, 1, 220, 40, Dnd.Browser);
 			Assert.Equal("C 200,16 Counter+Speed", Dnd.Describe(host.Layout)[1]);
@@ -156,6 +156,15 @@ namespace UipBase.Tests
 		public void Drops_TakenByHostOrUnfit_CreateNothing()
 		{
 			using var host = new TestHost();
+			string message = null;
+			using Timer timer = new Timer { Interval = 100 };
+			timer.Tick += (s, e) =>
+			{
+				Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == Resources.MESSAGEBOX_CAPTION);
+				message ??= box?.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(box) as string;
+				box?.Close();
+			};
+			timer.Start();
 			int inapplicable = 0;
 			Func<IVaVariableInfos, bool> handler = v => ++inapplicable > 0;
 			host.Mode.InapplicableVarInfosDropped += handler;
@@ -165,31 +174,23 @@ namespace UipBase.Tests
 			Dnd.Drop(host.Window, Dnd.Variables(host, record, host.Var("Speed")), 1, 200, 150, Dnd.Browser);
 			Assert.Equal(2, inapplicable);
 			Assert.Null(Dnd.Menu());
+			Assert.Null(message);
 			host.Mode.InapplicableVarInfosDropped -= handler;
 			host.Selector.ShowDefaultDropList = false;
-			string message = null;
-			using Timer timer = new Timer { Interval = 100 };
-			timer.Tick += (s, e) =>
-			{
-				Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == Resources.MESSAGEBOX_CAPTION);
-				message = box?.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(box) as string;
-				box?.Close();
-			};
-			timer.Start();
 			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Counter")), 1, 200, 150, Dnd.Browser);
 			Assert.Equal(Resources.DROP_NO_DEFAULT, message);
-			host.Mode.DataDropped += d => true;
-			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Speed")), 1, 200, 150, Dnd.Browser);
 			LibraryElement lamp = new LibraryElement("Bool lamp", new Size(32, 32));
 			lamp.SupportedDataTypes.Remove(VaDataType.String);
 			host.Extractors.Items.Add(new TextDropDataExtractor(lamp));
 			Dnd.Drop(host.Window, new DataObject(DataFormats.UnicodeText, "hello"), 1, 200, 150, DragDropEffects.Copy);
 			Assert.Null(Dnd.Menu());
+			host.Mode.DataDropped += d => true;
+			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Speed")), 1, 200, 150, Dnd.Browser);
 			Assert.Empty(host.Layout.AllInstruments);
 		}
 
-		[Fact] // Jobs 11/13: drop points are client points plus the scroll offset; a pinned selector keeps its element after a drag
-		public void DropPoints_AddScrollOffset()
+		[Fact] // Jobs 11-13, 16: drop points and hit tests take the scroll offset; a pinned selector keeps its element after a drag
+		public void ScrolledLayout_DropPointsAndHitTests()
 		{
 			using var host = new TestHost();
 			host.Add("Far", new Rectangle(1600, 1200, 32, 32));
@@ -197,6 +198,10 @@ namespace UipBase.Tests
 			((ScrollManager)host.Window.ScrollManager).ScrollOffset = new Point(80, 40);
 			Assert.Equal(new Point(80, 40), host.Window.ScrollManager.ScrollOffset);
 			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Speed")), 1, 200, 150, Dnd.Browser);
+			((ConnectableInstrument)host.Layout.AllInstruments.Last()).ConnectionAssignmentEnabled = true;
+			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Enabled")), 1, 200, 150, Dnd.Browser);
+			Dnd.Drop(host.Window, Dnd.Variables(host, host.Var("Counter")), 2, 200, 150, Dnd.Browser);
+			Dnd.Item(Dnd.Menu().Items, "Connect here").PerformClick();
 			host.Selector.SelectedElement = host.Lamp;
 			host.Selector.SelectionPinned = true;
 			Dnd.Drop(host.Window, host.Selector.CreateDragData(host.Lamp), 1, 304, 152, DragDropEffects.Copy);
@@ -208,7 +213,7 @@ namespace UipBase.Tests
 			host.Variables.FillDataObject(Vars(), generation);
 			Dnd.Drop(host.Window, generation, 1, 96, 96, DragDropEffects.Copy);
 			Dnd.Menu().Items[0].PerformClick();
-			Assert.Equal(new[] { "Gauge 1 232,142 Speed", "Lamp 1 368,176 ", "Lamp 2 480,344 Speed@run1.mf4", "Lamp 3 520,344 Speed@run2.mf4", "Gauge 2 176,136 " },
+			Assert.Equal(new[] { "Gauge 1 232,142 Speed+Enabled+Counter", "Lamp 1 368,176 ", "Lamp 2 480,344 Speed@run1.mf4", "Lamp 3 520,344 Speed@run2.mf4", "Gauge 2 176,136 " },
 				Dnd.Describe(host.Layout).Skip(1));
 		}
 	}
