@@ -124,11 +124,7 @@ public abstract partial class ModeBase
 	/// </summary>
 	protected void PasteVariablesOnInstrument()
 	{
-		if (Container_Int.Selection.Count > 0 && Container_Int.Selection.GetItem(0) is InstrumentCore instrument)
-		{
-			using ContextMenuInstrument contextMenu = new ContextMenuInstrument(this, instrument);
-			contextMenu.MenuItemVariables.DropDownItems["toolStripMenuItemPasteVariables"]?.PerformClick();
-		}
+		ClickVariablesItemOfPrimaryInstrument("toolStripMenuItemPasteVariables");
 	}
 
 	/// <summary>
@@ -162,10 +158,19 @@ public abstract partial class ModeBase
 	/// </summary>
 	protected void AddVariablesToInstrument()
 	{
+		ClickVariablesItemOfPrimaryInstrument("toolStripMenuItemAddVariables");
+	}
+
+	/// <summary>
+	/// Clicks an item of the Variables submenu of the primary selected instrument's context menu, so
+	/// the menu's rules apply to the command as well.
+	/// </summary>
+	private void ClickVariablesItemOfPrimaryInstrument(string itemName)
+	{
 		if (Container_Int.Selection.Count > 0 && Container_Int.Selection.GetItem(0) is InstrumentCore instrument)
 		{
 			using ContextMenuInstrument contextMenu = new ContextMenuInstrument(this, instrument);
-			contextMenu.MenuItemVariables.DropDownItems["toolStripMenuItemAddVariables"]?.PerformClick();
+			contextMenu.MenuItemVariables.DropDownItems[itemName]?.PerformClick();
 		}
 	}
 
@@ -235,14 +240,21 @@ public abstract partial class ModeBase
 		{
 			dropList.Items.Add(item.Name, null, delegate
 			{
-				Point location = StateReference.DropPoint;
-				ScreenToClient(ref location);
-				location.Offset(Container_Int.ContainerWindow.ScrollManager.ScrollOffset);
-				item.Generate(Container_Int, location);
+				item.Generate(Container_Int, ScreenToLayout(StateReference.DropPoint));
 				Reset(allowInteract: true);
 			});
 		}
 		return dropList;
+	}
+
+	/// <summary>
+	/// Converts a screen point into layout content coordinates (client point plus scrolling).
+	/// </summary>
+	private Point ScreenToLayout(Point p)
+	{
+		ScreenToClient(ref p);
+		p.Offset(Container_Int.ContainerWindow.ScrollManager.ScrollOffset);
+		return p;
 	}
 
 	/// <summary>
@@ -268,15 +280,7 @@ public abstract partial class ModeBase
 	{
 		int share = Math.Max(element.MaxConnections, 1);
 		Point location = StateReference.DropPoint;
-		if (location.X == -1 && location.Y == -1)
-		{
-			location = DragAndDropManager.ContainerDropTarget.DropRect.Location;
-		}
-		else
-		{
-			ScreenToClient(ref location);
-			location.Offset(Container_Int.ContainerWindow.ScrollManager.ScrollOffset);
-		}
+		location = (location.X == -1 && location.Y == -1) ? DragAndDropManager.ContainerDropTarget.DropRect.Location : ScreenToLayout(location);
 		// The shares are connected here; OnCreateInstrumentVarDrop must not connect all variables
 		// to each new instrument meanwhile.
 		IVaVariableInfos currentVariableInfos = DragAndDropManager.CurrentVariableInfos;

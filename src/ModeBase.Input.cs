@@ -40,11 +40,7 @@ public abstract partial class ModeBase
 			InstrRegionType region = StateReference.ButtonDownRegion;
 			int dx = point.X - StateReference.ButtonDownPoint.X;
 			int dy = point.Y - StateReference.ButtonDownPoint.Y;
-			Rectangle result = Rectangle.FromLTRB(
-				rect.Left + ((region is InstrRegionType.SLeft or InstrRegionType.STL or InstrRegionType.SBL) ? dx : 0),
-				rect.Top + ((region is InstrRegionType.STop or InstrRegionType.STL or InstrRegionType.STR) ? dy : 0),
-				rect.Right + ((region is InstrRegionType.SRight or InstrRegionType.STR or InstrRegionType.SBR) ? dx : 0),
-				rect.Bottom + ((region is InstrRegionType.SBottom or InstrRegionType.SBL or InstrRegionType.SBR) ? dy : 0));
+			Rectangle result = MoveEdges(rect, region, edge => edge + dx, edge => edge + dy);
 			GetSnapRect(ref result, region);
 			return (result.Width > 0 && result.Height > 0) ? result : rect;
 		}
@@ -543,11 +539,7 @@ public abstract partial class ModeBase
 			rect.Offset(x, y);
 			rect.Width += width;
 			rect.Height += height;
-			Rectangle result = Rectangle.FromLTRB(
-				rect.Left + ((region is InstrRegionType.SLeft or InstrRegionType.STL or InstrRegionType.SBL) ? stepX : 0),
-				rect.Top + ((region is InstrRegionType.STop or InstrRegionType.STL or InstrRegionType.STR) ? stepY : 0),
-				rect.Right + ((region is InstrRegionType.SRight or InstrRegionType.STR or InstrRegionType.SBR) ? stepX : 0),
-				rect.Bottom + ((region is InstrRegionType.SBottom or InstrRegionType.SBL or InstrRegionType.SBR) ? stepY : 0));
+			Rectangle result = MoveEdges(rect, region, edge => edge + stepX, edge => edge + stepY);
 			return (result.Width > 0 && result.Height > 0) ? result : rect;
 		});
 	}
@@ -676,11 +668,19 @@ public abstract partial class ModeBase
 			rect.Location = new Point(Snap(rect.X), Snap(rect.Y));
 			return;
 		}
-		rect = Rectangle.FromLTRB(
-			(region is InstrRegionType.SLeft or InstrRegionType.STL or InstrRegionType.SBL) ? Snap(rect.Left) : rect.Left,
-			(region is InstrRegionType.STop or InstrRegionType.STL or InstrRegionType.STR) ? Snap(rect.Top) : rect.Top,
-			(region is InstrRegionType.SRight or InstrRegionType.STR or InstrRegionType.SBR) ? Snap(rect.Right) : rect.Right,
-			(region is InstrRegionType.SBottom or InstrRegionType.SBL or InstrRegionType.SBR) ? Snap(rect.Bottom) : rect.Bottom);
+		rect = MoveEdges(rect, region, Snap, Snap);
+	}
+
+	/// <summary>
+	/// Applies moveX / moveY to the edges a resize handle region moves; the other edges stay.
+	/// </summary>
+	private static Rectangle MoveEdges(Rectangle rect, InstrRegionType region, Func<int, int> moveX, Func<int, int> moveY)
+	{
+		return Rectangle.FromLTRB(
+			(region is InstrRegionType.SLeft or InstrRegionType.STL or InstrRegionType.SBL) ? moveX(rect.Left) : rect.Left,
+			(region is InstrRegionType.STop or InstrRegionType.STL or InstrRegionType.STR) ? moveY(rect.Top) : rect.Top,
+			(region is InstrRegionType.SRight or InstrRegionType.STR or InstrRegionType.SBR) ? moveX(rect.Right) : rect.Right,
+			(region is InstrRegionType.SBottom or InstrRegionType.SBL or InstrRegionType.SBR) ? moveY(rect.Bottom) : rect.Bottom);
 	}
 
 	/// <summary>
