@@ -19,33 +19,40 @@ namespace LayoutHost
 {
 	internal static class Program
 	{
-		// Host key bindings: key -> command string of MixedMode/LockedMode.HandleCommandMessage.
-		private static readonly Dictionary<Keys, string> Bindings = new()
+		// Host key bindings per keyboard context: key -> command string of MixedMode/LockedMode.HandleCommandMessage. The
+		// commands on selected instruments belong to the InstrumentSelected context, the others to the modes' base context.
+		private static readonly Dictionary<string, Dictionary<Keys, string>> Bindings = new()
 		{
-			[Keys.Left] = "Visualization.UipBase.InstrumentMoveLeft",
-			[Keys.Right] = "Visualization.UipBase.InstrumentMoveRight",
-			[Keys.Up] = "Visualization.UipBase.InstrumentMoveUp",
-			[Keys.Down] = "Visualization.UipBase.InstrumentMoveDown",
-			[Keys.Shift | Keys.Left] = "Visualization.UipBase.InstrumentHorizontalScaleDown",
-			[Keys.Shift | Keys.Right] = "Visualization.UipBase.InstrumentHorizontalScaleUp",
-			[Keys.Shift | Keys.Up] = "Visualization.UipBase.InstrumentVerticalScaleUp",
-			[Keys.Shift | Keys.Down] = "Visualization.UipBase.InstrumentVerticalScaleDown",
-			[Keys.Delete] = "Visualization.UipBase.InstrumentDelete",
-			[Keys.Escape] = "Visualization.UipBase.AbortAction",
-			[Keys.Control | Keys.A] = "Visualization.UipBase.SelectAllInstruments",
-			[Keys.Tab] = "Visualization.UipBase.SelectNextInstrument",
-			[Keys.Shift | Keys.Tab] = "Visualization.UipBase.SelectPrevInstrument",
-			[Keys.PageUp] = "Visualization.UipBase.InstrumentBringToFront",
-			[Keys.PageDown] = "Visualization.UipBase.InstrumentSendToBack",
-			[Keys.F2] = "Visualization.UipBase.MoveAndResizeModeToggle",
-			[Keys.F5] = "Visualization.UipBase.InstrumentAdjustValueAddSub",
-			[Keys.F6] = "Visualization.UipBase.InstrumentAdjustValueMul",
-			[Keys.F7] = "Visualization.UipBase.InstrumentAdjustValueDiv",
-			[Keys.F8] = "Visualization.UipBase.InstrumentAdjustValueSet",
-			[Keys.Control | Keys.V] = "Visualization.UipBase.PasteVariablesToInstrument",
-			[Keys.Control | Keys.Shift | Keys.V] = "Visualization.UipBase.PasteVariables",
-			[Keys.Control | Keys.Add] = "Visualization.UipBase.AddVariable",
-			[Keys.Control | Keys.Oemplus] = "Visualization.UipBase.AddVariable",
+			["Visualization.UipMixed.InstrumentSelected"] = new()
+			{
+				[Keys.Left] = "Visualization.UipBase.InstrumentMoveLeft",
+				[Keys.Right] = "Visualization.UipBase.InstrumentMoveRight",
+				[Keys.Up] = "Visualization.UipBase.InstrumentMoveUp",
+				[Keys.Down] = "Visualization.UipBase.InstrumentMoveDown",
+				[Keys.Shift | Keys.Left] = "Visualization.UipBase.InstrumentHorizontalScaleDown",
+				[Keys.Shift | Keys.Right] = "Visualization.UipBase.InstrumentHorizontalScaleUp",
+				[Keys.Shift | Keys.Up] = "Visualization.UipBase.InstrumentVerticalScaleUp",
+				[Keys.Shift | Keys.Down] = "Visualization.UipBase.InstrumentVerticalScaleDown",
+				[Keys.Delete] = "Visualization.UipBase.InstrumentDelete",
+				[Keys.PageUp] = "Visualization.UipBase.InstrumentBringToFront",
+				[Keys.PageDown] = "Visualization.UipBase.InstrumentSendToBack",
+				[Keys.F5] = "Visualization.UipBase.InstrumentAdjustValueAddSub",
+				[Keys.F6] = "Visualization.UipBase.InstrumentAdjustValueMul",
+				[Keys.F7] = "Visualization.UipBase.InstrumentAdjustValueDiv",
+				[Keys.F8] = "Visualization.UipBase.InstrumentAdjustValueSet",
+				[Keys.Control | Keys.V] = "Visualization.UipBase.PasteVariablesToInstrument",
+				[Keys.Control | Keys.Add] = "Visualization.UipBase.AddVariable",
+				[Keys.Control | Keys.Oemplus] = "Visualization.UipBase.AddVariable",
+			},
+			["Visualization.UipMixed"] = new()
+			{
+				[Keys.Escape] = "Visualization.UipBase.AbortAction",
+				[Keys.Control | Keys.A] = "Visualization.UipBase.SelectAllInstruments",
+				[Keys.Tab] = "Visualization.UipBase.SelectNextInstrument",
+				[Keys.Shift | Keys.Tab] = "Visualization.UipBase.SelectPrevInstrument",
+				[Keys.F2] = "Visualization.UipBase.MoveAndResizeModeToggle",
+				[Keys.Control | Keys.Shift | Keys.V] = "Visualization.UipBase.PasteVariables",
+			},
 		};
 
 		[STAThread]
@@ -126,11 +133,17 @@ namespace LayoutHost
 					activeLayout = layout;
 					ServiceProvider.AddService(valueWrite);
 				};
+				// A key runs the first binding found along the mode's keyboard context and its parents.
 				pane.KeyNotHandled += (s, e) =>
 				{
-					if (Bindings.TryGetValue(e.KeyData, out string command))
+					for (var context = mode.Context as KeyboardContext; context != null; context = context.GetParent() as KeyboardContext)
 					{
-						e.Handled = mode.HandleCommandMessage(command);
+						context.GetContextID(out string id);
+						if (Bindings.TryGetValue(id, out var keys) && keys.TryGetValue(e.KeyData, out string command))
+						{
+							e.Handled = mode.HandleCommandMessage(command);
+							return;
+						}
 					}
 				};
 				grid.Controls.Add(pane);
@@ -225,16 +238,19 @@ namespace LayoutHost
 				return data;
 			});
 
+			// The grid has a panel of its own, so that its BringToFront (Properties) leaves the other cells in place.
+			var propertyPanel = new Panel { Dock = DockStyle.Fill };
+			propertyPanel.Controls.Add(propertyGrid);
 			var host = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1 };
 			foreach (Control c in new Control[]
 			{
 				new Label { Text = "Variables", AutoSize = true }, variableList,
 				new Label { Text = "Instruments", AutoSize = true }, elementList, pinned, showDropList,
-				applyBox, textBox, dragText, dragGeneration, propertyGrid,
+				applyBox, textBox, dragText, dragGeneration, propertyPanel,
 			})
 			{
 				host.Controls.Add(c);
-				host.RowStyles.Add(new RowStyle(c == propertyGrid ? SizeType.Percent : SizeType.AutoSize, 100));
+				host.RowStyles.Add(new RowStyle(c == propertyPanel ? SizeType.Percent : SizeType.AutoSize, 100));
 			}
 			grid.Controls.Add(host);
 

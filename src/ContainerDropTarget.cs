@@ -352,6 +352,7 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 						foreach (InstrumentCore item in uipMode.Container_Int.Selection)
 						{
 							Rectangle clientPosition = item.ClientPosition;
+							clientPosition.Offset(-uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset.X, -uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset.Y);
 							list2.Add(clientPosition);
 						}
 						uipMode.DragAndDropManager.DragImage = uipMode.DragAndDropManager.CreateDragImage(list2);

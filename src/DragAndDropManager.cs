@@ -972,11 +972,12 @@ namespace torneTec.Visualization.Layouter
 
     private void tsmContextMenuDrop_Click(object sender, EventArgs e)
     {
-      // Toggles the stored preference; the checkbox itself is flipped by CheckOnClick.
-      if (sender is ToolStripMenuItem)
+      // "Don't show again" turns the stored preference off, "Always" sets it to its check mark,
+      // which CheckOnClick has already flipped.
+      if (sender is ToolStripMenuItem item)
       {
         uipMode.InstrumentSelector.ShowDefaultDropList =
-          !uipMode.InstrumentSelector.ShowDefaultDropList;
+          item.Checked && item.Text == UipBase.Properties.Resources.TOOLSTRIP_SHOW_DROPLIST_ALWAYS;
       }
     }
 

@@ -349,8 +349,8 @@ public abstract partial class ModeBase
 
 	/// <summary>
 	/// Asks for a value and adds it to, multiplies or divides by it, or assigns it to every connected
-	/// variable of the selection. An entry that does not give a value of each variable's type is
-	/// refused and the dialog stays open.
+	/// variable of the selection. An entry that does not give a value of each variable's type, or a
+	/// divisor of 0, is refused and the dialog stays open.
 	/// </summary>
 	protected void CallAdjustValueDialog(AdjustValueType type)
 	{
@@ -400,12 +400,13 @@ public abstract partial class ModeBase
 					{
 						AdjustValueType.Add => System.Convert.ChangeType(value + operand, valueType),
 						AdjustValueType.Multiply => System.Convert.ChangeType(value * operand, valueType),
+						AdjustValueType.Divide when operand == 0 => throw new DivideByZeroException(),
 						AdjustValueType.Divide => System.Convert.ChangeType(value / operand, valueType),
 						_ => entry
 					};
 				}).ToArray();
 			}
-			catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
+			catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is ArithmeticException)
 			{
 				MessageBox.Show(Resources.ERROR_INVALID_ENTRY, Resources.MESSAGEBOX_CAPTION, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				e.Cancel = true;

@@ -16,8 +16,9 @@ public abstract partial class ModeBase
 	/// <summary>
 	/// Handles the mouse messages of the layout pane. A left button down selects through the rules,
 	/// starts a rubber band on empty space, a resize on a handle or, once the mouse leaves the drag
-	/// tolerance, a drag of the selection; the button up finishes them. A right button up opens the
-	/// context menu; a move without button updates the cursor.
+	/// tolerance, a drag of the selection; the button up finishes them. A right button down selects and
+	/// may start a drag as well; a right button up without a drag opens the context menu; a move
+	/// without button updates the cursor.
 	/// </summary>
 	/// <remarks>
 	/// The message's Location is a client point of the pane; instruments are hit-tested in layout
@@ -109,7 +110,8 @@ public abstract partial class ModeBase
 		case Constants.WM_MOUSEMOVE:
 		{
 			StateReference.MouseMovePoint = point;
-			if (!StateReference.LBDown || (e.MouseButton & MouseButtons.Left) == MouseButtons.None)
+			bool rightDrag = StateReference.RBDown && (e.MouseButton & MouseButtons.Right) != MouseButtons.None;
+			if (!rightDrag && (!StateReference.LBDown || (e.MouseButton & MouseButtons.Left) == MouseButtons.None))
 			{
 				InstrumentCore instrument = QueryHitPointEx(contentPoint, out InstrRegionType region) as InstrumentCore;
 				StateReference.MouseHoverInstrument = instrument;
@@ -123,7 +125,7 @@ public abstract partial class ModeBase
 			}
 			InstrumentCore downInstrument = StateReference.ButtonDownInstrument;
 			InstrRegionType downRegion = StateReference.ButtonDownRegion;
-			if (downInstrument == null || StateReference.ResizingInstrument != null)
+			if ((downInstrument == null || StateReference.ResizingInstrument != null) && !rightDrag)
 			{
 				// The rubber band frames the selection area on empty space, or previews the new
 				// rectangle of a resize; its bounds are client coordinates.
@@ -192,12 +194,33 @@ public abstract partial class ModeBase
 		}
 		case Constants.WM_RBUTTONDOWN:
 		case Constants.WM_RBUTTONDBLCLK:
+		{
+			// A press on an instrument selects it and, once the mouse leaves the drag tolerance,
+			// drags the selection as the left button does; the drop then offers ContextMenuAction.
 			StateReference.RBDown = true;
 			StateReference.RBDownPoint = point;
 			StateReference.MouseButton = MouseButtons.Right;
+			InstrumentCore instrument = QueryHitPointEx(contentPoint, out InstrRegionType region) as InstrumentCore;
+			if (instrument != null && !instrument.IsSelected())
+			{
+				QueryAndSelectInstrument(instrument, shiftPressed, ctrlPressed, region, MouseButtons.Right, true);
+				TryUpdatePropertyGrid();
+				QueryHitPointEx(contentPoint, out region);
+			}
+			StateReference.ButtonDownPoint = point;
+			StateReference.ButtonDownInstrument = instrument;
+			StateReference.ButtonDownRegion = region;
+			Size dragSize = SystemInformation.DragSize;
+			StateReference.BeginDragTolerance = new Rectangle(point.X - dragSize.Width / 2, point.Y - dragSize.Height / 2, dragSize.Width, dragSize.Height);
 			return true;
+		}
 		case Constants.WM_RBUTTONUP:
 		{
+			// A right drag has reset the state, so its release opens no menu.
+			if (!StateReference.RBDown)
+			{
+				return true;
+			}
 			// The menu of an instrument joins the instrument, group, adjust-values and properties
 			// menus; on empty space the layout, group and properties menus. Moving the items keeps
 			// their handlers, which belong to the menus they came from.

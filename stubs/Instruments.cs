@@ -916,34 +916,35 @@ namespace torneTec.Visualization.Instruments
 			owner.Container?.Invalidate();
 		}
 
-		/// <summary>Switches the recorded variables of file source (empty = the current data) to target (empty = current).
-		/// As in src's SwitchDataSourceProvider, a variable without a file or with VaVariableCharacteristicRecordedSignal
-		/// belongs to the current data.</summary>
+		/// <summary>Switches the variables of file source (empty = the current data) to target (empty = current).
+		/// As in src's SwitchDataSourceProvider, a plain variable, or a recorded one without a file or with
+		/// VaVariableCharacteristicRecordedSignal, belongs to the current data.</summary>
 		public void SwitchVariables(string source, string target)
 		{
-			foreach (VaRecordedVariableInfo recorded in Connected.OfType<VaRecordedVariableInfo>().ToList())
+			foreach (IVaVariableInfo variable in Connected.ToList())
 			{
-				string current = recorded.VariableCharacteristics == VaVariableCharacteristicsConstants.VaVariableCharacteristicRecordedSignal
+				IVaRecordedVariableInfo recorded = variable as IVaRecordedVariableInfo;
+				string current = recorded == null || variable.VariableCharacteristics == VaVariableCharacteristicsConstants.VaVariableCharacteristicRecordedSignal
 					? string.Empty : recorded.FileName ?? string.Empty;
 				if (current == (source ?? string.Empty))
 				{
-					Switch(recorded, target ?? string.Empty);
+					Switch(variable, target ?? string.Empty);
 				}
 			}
 			owner.Container?.Invalidate();
 		}
 
-		/// <summary>Connects the browser's variable of the same name recorded in target (a new one if it has none) in place
-		/// of recorded; the shared variable itself keeps its file.</summary>
-		private void Switch(VaRecordedVariableInfo recorded, string target)
+		/// <summary>Connects the browser's variable of the same name in target (recorded in that file, plain for the current
+		/// data; a new recorded one if it has none) in place of variable; the shared variable itself keeps its file.</summary>
+		private void Switch(IVaVariableInfo variable, string target)
 		{
 			IVaVariableInfo replacement = (ServiceProvider.GetServiceFromServiceProvider<IVaVariableAccessManager>() as VariableAccessManager)?.Variables
-				.FirstOrDefault(v => v.Name == recorded.Name && (v as IVaRecordedVariableInfo)?.FileName == target)
-				?? new VaRecordedVariableInfo(recorded.Name, recorded.DataType, recorded.Value, target);
-			Connected[Connected.IndexOf(recorded)] = replacement;
-			if (Selected.Contains(recorded))
+				.FirstOrDefault(v => v.Name == variable.Name && (v as IVaRecordedVariableInfo)?.FileName == (target.Length == 0 ? null : target))
+				?? new VaRecordedVariableInfo(variable.Name, variable.DataType, variable.Value, target);
+			Connected[Connected.IndexOf(variable)] = replacement;
+			if (Selected.Contains(variable))
 			{
-				Selected[Selected.IndexOf(recorded)] = replacement;
+				Selected[Selected.IndexOf(variable)] = replacement;
 			}
 		}
 	}

@@ -108,7 +108,7 @@ namespace UipBase.Tests
 			Assert.Equal(new[] { "Gauge 1 152,102 Speed", "Bar 1 400,304 Speed+Speed@run1.mf4", "Bar 2 472,304 Speed@run2.mf4" }, Dnd.Describe(host.Layout));
 		}
 
-		[Fact] // Job 12: right-drops open ContextMenuAction or the instrument's items with ContextMenuDropOnInstrument; a drop on an instrument connects
+		[Fact] // Job 12: right-drops (and a right drag of an instrument) open ContextMenuAction or the instrument's items with ContextMenuDropOnInstrument; a drop on an instrument connects
 		public void Job12_RightDropAndDropOnInstrument()
 		{
 			using var host = new TestHost();
@@ -131,6 +131,9 @@ namespace UipBase.Tests
 			Assert.Equal(new[] { "&Copy Here", "&Move Here", "Copy Here without Connections", "", "Cancel" }, Dnd.Texts(menu.Items));
 			menu.Items[0].PerformClick();
 			Assert.Equal("A 168,168 Counter+Speed+Enabled", Dnd.Describe(host.Layout)[2]);
+			Assert.True(InputJobsTests.MouseDrag(host, 300, 150, 400, 300, MouseButtons.Right));
+			Dnd.Item(Dnd.Menu().Items, "&Move Here").PerformClick();
+			Assert.Equal("Gauge 1 352,256 Speed", Dnd.Describe(host.Layout)[1]);
 		}
 
 		[Fact] // Job 13: a library element dragged from the selector or placed by a click: one undo record each, selector cleared unless pinned

@@ -37,7 +37,7 @@ namespace UipBase.Tests
 			Assert.Same(bar, dm.GetDefaultInstrument(Vars(ints)));
 		}
 
-		[Fact] // Jobs 11/12: the drop list offers the default first and the favourites that fit; "Always" (right button) toggles ShowDefaultDropList
+		[Fact] // Jobs 11/12: the drop list offers the default first and the favourites that fit; "Don't show again" turns ShowDefaultDropList off, "Always" (right button) sets it to its check
 		public void DropList_FittingFavouritesAndToggle()
 		{
 			using var host = new TestHost();
@@ -52,6 +52,8 @@ namespace UipBase.Tests
 			Assert.True(any);
 			Assert.Equal(new[] { "Gauge", "", "Lamp", "", Resources.TOOLSTRIP_DONT_SHOW_AGAIN }, Dnd.Texts(list.Items));
 			Assert.False(((ToolStripMenuItem)list.Items[4]).Checked);
+			list.Items[4].PerformClick();
+			Assert.False(host.Selector.ShowDefaultDropList);
 			IVaVariableInfo curve = new VaVariableInfo("Curve", VaDataType.Double, VaVariableCharacteristicsConstants.vaArrayVariable, null);
 			list = dm.GetDropList(null, Vars(curve), out any);
 			Assert.True(any);

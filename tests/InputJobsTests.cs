@@ -71,9 +71,10 @@ namespace UipBase.Tests
 			return timer;
 		}
 
-		/// <summary>Left drag as the pane sends it; a drag the mode starts is dropped at (x2,y2) with the data object Mono's DragEnter hands over, button held (Mono: KeyState 0).</summary>
-		private static bool MouseDrag(TestHost host, int x1, int y1, int x2, int y2)
+		/// <summary>Left (or right) drag as the pane sends it; a drag the mode starts is dropped at (x2,y2) with the data object Mono's DragEnter hands over, button held (Mono: KeyState 0).</summary>
+		internal static bool MouseDrag(TestHost host, int x1, int y1, int x2, int y2, MouseButtons button = MouseButtons.Left)
 		{
+			int right = button == MouseButtons.Right ? 1 : 0;
 			ContainerWindow w = host.Window;
 			IDataObject data = null;
 			bool started = false, dropped = false, finished = false;
@@ -92,7 +93,7 @@ namespace UipBase.Tests
 				{
 					Point p = w.PointToScreen(new Point(x2, y2));
 					Cursor.Position = p;
-					var e = new DragEventArgs(data, 1, p.X, p.Y, DragDropEffects.All, DragDropEffects.None);
+					var e = new DragEventArgs(data, 1 + right, p.X, p.Y, DragDropEffects.All, DragDropEffects.None);
 					if (data != null)
 					{
 						w.SimulateDragOver(e);
@@ -112,9 +113,9 @@ namespace UipBase.Tests
 			w.DragEnter += enter;
 			w.QueryContinueDrag += query;
 			w.BeginInvoke(step);
-			host.Mouse(513, x1, y1);
-			host.Mouse(512, x2, y2);
-			host.Mouse(514, x2, y2);
+			host.Mouse(513 + 3 * right, x1, y1, button);
+			host.Mouse(512, x2, y2, button);
+			host.Mouse(514 + 3 * right, x2, y2, button);
 			Application.DoEvents();
 			finished = true;
 			w.DragEnter -= enter;

@@ -231,20 +231,21 @@ namespace UipBase.Tests
 			Assert.Equal(new[] { "Paste", "Paste" }, host.Layout.UndoRecords.Cast<UndoRecord>().Select(r => r.Description).Skip(host.Layout.UndoRecords.Count - 2));
 		}
 
-		/// <summary>Job 15: a Switch Data Source entry switches the recorded variables' files, bracketed by the notifier.</summary>
+		/// <summary>Job 15: a Switch Data Source entry switches the variables of one source, recorded or current, to another file, bracketed by the notifier.</summary>
 		[Fact]
 		public void SwitchDataSource()
 		{
 			using var host = new TestHost();
 			var a = host.Add("A", new Rectangle(10, 10, 50, 50), host.Var("Speed", "run1.mf4"));
+			var b = host.Add("B", new Rectangle(100, 10, 50, 50), host.Var("Speed"));
 			var menu = Menus.Open(host, 300, 300).Item("SwitchDataSource");
-			Assert.Equal(new[] { "Source run1.mf4" }, menu.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
+			Assert.Equal(new[] { "Source run1.mf4", "Source Current [{0}]", "All" }, menu.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
 			var targets = ((ToolStripMenuItem)menu.DropDownItems[0]).DropDownItems;
 			Assert.Equal(new[] { "Target run2.mf4", "Target Current [{0}]" }, targets.Cast<ToolStripItem>().Select(i => i.Text));
 			targets[0].PerformClick();
-			Assert.Equal("run2.mf4", ((IVaRecordedVariableInfo)((IConnectableInstrument)a).ConnectionObject.ConnectedVariables.Item(0)).FileName);
-			Assert.NotNull(host.Var("Speed", "run1.mf4"));
-			Assert.Equal(new[] { "Start UITriggeredModification", "End UITriggeredModification" }, host.Notifier.Records);
+			((ToolStripMenuItem)menu.DropDownItems[1]).DropDownItems[0].PerformClick();
+			Assert.Equal(new[] { host.Var("Speed", "run2.mf4"), host.Var("Speed", "run1.mf4") }, new[] { a, b }.Select(i => ((IConnectableInstrument)i).ConnectionObject.ConnectedVariables.Item(0)));
+			Assert.Equal(new[] { "Start UITriggeredModification", "End UITriggeredModification" }, host.Notifier.Records.Take(2));
 		}
 	}
 }

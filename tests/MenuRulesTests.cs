@@ -102,7 +102,7 @@ namespace UipBase.Tests
 			Assert.Equal(new[] { "C" }, host.Layout.ToplevelInstruments.Cast<InstrumentCore>().Select(i => i.Name));
 		}
 
-		/// <summary>Job 8: adjusting is refused without numeric connected variables; an invalid entry keeps the dialog open.</summary>
+		/// <summary>Job 8: adjusting is refused without numeric connected variables; an invalid entry or a divisor of 0 keeps the dialog open.</summary>
 		[Fact]
 		public void AdjustValueRules()
 		{
@@ -111,11 +111,11 @@ namespace UipBase.Tests
 			var b = Add(host, "B", 60, "Enabled");
 			var c = Add(host, "C", 110, "Speed");
 			string shown = null;
-			void Adjust()
+			void Adjust(string command = "AddSub")
 			{
 				shown = null;
 				Menus.OnForm(f => f.Text == Resources.MESSAGEBOX_CAPTION, f => { shown = Menus.Text(f); f.Close(); });
-				host.Mode.HandleCommandMessage("Visualization.UipBase.InstrumentAdjustValueAddSub");
+				host.Mode.HandleCommandMessage("Visualization.UipBase.InstrumentAdjustValue" + command);
 			}
 			Assert.Equal("-", States(Menus.Open(host, 20, 20), "toolStripMenuAdd"));
 			Adjust();
@@ -124,11 +124,14 @@ namespace UipBase.Tests
 			Adjust();
 			Assert.EndsWith(Resources.VARIABLE_ADJUSTMENT_NOT_POSSIBLE_EXTENSION_DOUBLE, shown);
 			Assert.Equal("+", States(Menus.Open(host, 120, 20), "toolStripMenuAdd"));
-			Menus.Enter("x");
-			Menus.OnForm(f => shown != null && f.CancelButton != null && f.Controls.OfType<TextBox>().Any(), f => f.CancelButton.PerformClick());
-			Adjust();
-			Assert.EndsWith(Resources.ERROR_INVALID_ENTRY, shown);
-			Assert.Equal(12.5, host.Var("Speed").Value);
+			foreach (var (entry, command) in new[] { ("x", "AddSub"), ("0", "Div") })
+			{
+				Menus.Enter(entry);
+				Menus.OnForm(f => shown != null && f.CancelButton != null && f.Controls.OfType<TextBox>().Any(), f => f.CancelButton.PerformClick());
+				Adjust(command);
+				Assert.EndsWith(Resources.ERROR_INVALID_ENTRY, shown);
+				Assert.Equal(12.5, host.Var("Speed").Value);
+			}
 			c.IsActive = false;
 			Adjust();
 			Assert.EndsWith(Resources.VARIABLE_ADJUSTMENT_NOT_POSSIBLE_EXTENSION_NOT_CONNECTED, shown);
@@ -153,7 +156,7 @@ namespace UipBase.Tests
 		}
 
 		/// <summary>Job 15: Source entries per used file, &lt;Current&gt; for variables without a file, All for more than one source;
-		/// SwitchDataSourceMenuItem maps &lt;Current&gt; to no file.</summary>
+		/// SwitchDataSourceMenuItem maps &lt;Current&gt; to the plain variable, or to no file where there is none.</summary>
 		[Fact]
 		public void SwitchDataSourceRules()
 		{
@@ -182,7 +185,7 @@ namespace UipBase.Tests
 			provider.DataSources[2].Children[1].SwitchTo(null, EventArgs.Empty);
 			Assert.Equal(new[] { "run2.mf4", "run2.mf4", "run2.mf4" }, new[] { a, b }.SelectMany(i => i.ConnectionObject.ConnectedVariables).Select(v => ((IVaRecordedVariableInfo)v).FileName));
 			new SwitchDataSourceMenuItem("run2.mf4", Resources.SWITCHDATASOURCE_MENU_CURRENT, host.Layout.ToplevelInstruments).PerformClick();
-			Assert.Equal(new[] { "", "", "" }, new[] { a, b }.SelectMany(i => i.ConnectionObject.ConnectedVariables).Select(v => ((IVaRecordedVariableInfo)v).FileName));
+			Assert.Equal(new[] { null, "", null }, new[] { a, b }.SelectMany(i => i.ConnectionObject.ConnectedVariables).Select(v => (v as IVaRecordedVariableInfo)?.FileName));
 			Assert.Equal(new[] { "Start DataSourceSwitched", "End DataSourceSwitched" }, host.Notifier.Records.Skip(2));
 		}
 
