@@ -45,6 +45,16 @@ public abstract partial class ModeBase
 			GetSnapRect(ref result, region);
 			return (result.Width > 0 && result.Height > 0) ? result : rect;
 		}
+		// A button down remembers where it hit; a move beyond the drag tolerance around the point
+		// starts a drag.
+		void RecordButtonDown(InstrumentCore instrument, InstrRegionType region)
+		{
+			StateReference.ButtonDownPoint = point;
+			StateReference.ButtonDownInstrument = instrument;
+			StateReference.ButtonDownRegion = region;
+			Size dragSize = SystemInformation.DragSize;
+			StateReference.BeginDragTolerance = new Rectangle(point.X - dragSize.Width / 2, point.Y - dragSize.Height / 2, dragSize.Width, dragSize.Height);
+		}
 		switch (e.Msg)
 		{
 		case Constants.WM_LBUTTONDOWN:
@@ -78,11 +88,7 @@ public abstract partial class ModeBase
 			}
 			StateReference.LBDown = true;
 			StateReference.MouseButton = MouseButtons.Left;
-			StateReference.ButtonDownPoint = point;
-			StateReference.ButtonDownInstrument = instrument;
-			StateReference.ButtonDownRegion = region;
-			Size dragSize = SystemInformation.DragSize;
-			StateReference.BeginDragTolerance = new Rectangle(point.X - dragSize.Width / 2, point.Y - dragSize.Height / 2, dragSize.Width, dragSize.Height);
+			RecordButtonDown(instrument, region);
 			StateReference.MouseCaptured = true;
 			((Control)Container_Int.ContainerWindow).Capture = true;
 			if (instrument == null)
@@ -207,11 +213,7 @@ public abstract partial class ModeBase
 				TryUpdatePropertyGrid();
 				QueryHitPointEx(contentPoint, out region);
 			}
-			StateReference.ButtonDownPoint = point;
-			StateReference.ButtonDownInstrument = instrument;
-			StateReference.ButtonDownRegion = region;
-			Size dragSize = SystemInformation.DragSize;
-			StateReference.BeginDragTolerance = new Rectangle(point.X - dragSize.Width / 2, point.Y - dragSize.Height / 2, dragSize.Width, dragSize.Height);
+			RecordButtonDown(instrument, region);
 			return true;
 		}
 		case Constants.WM_RBUTTONUP:
