@@ -2,8 +2,10 @@ using torneTec.Common.VariableAccessLib;
 using torneTec.Visualization.DragAndDrop;
 using torneTec.Visualization.Instruments;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using System.Diagnostics.CodeAnalysis;
@@ -94,7 +96,7 @@ namespace torneTec.Visualization.Layouter
                             try
                             {
                                 Type type;
-                                var formatter = new BinaryFormatter();
+                                var formatter = new BinaryFormatter { Binder = new ClipboardDataBinder() };
                                 type = (Type)formatter.Deserialize(stream);
                                 object obj = formatter.Deserialize(stream);
 
@@ -192,6 +194,24 @@ namespace torneTec.Visualization.Layouter
 
             currentContainer.Client.RemoveComponent(currentContainer.Client.Count - 1);
             currentContainer.ContainerWindow.TransparentWindow.AllowInvalidate = true;
+        }
+
+        /// <summary>
+        /// Binds only the types clipboard data is made of: the host's drag-and-drop types, value types,
+        /// arrays, lists and serialized Type objects. Any other type in the stream is refused.
+        /// </summary>
+        private sealed class ClipboardDataBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName, true);
+                if (type.Assembly == typeof(InstrumentClipboardData).Assembly || type.IsValueType || type.IsArray ||
+                    (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) || type.FullName == "System.UnitySerializationHolder")
+                {
+                    return type;
+                }
+                throw new SerializationException(typeName);
+            }
         }
 
         public static Guid ManagedDataStamp { get; } = new Guid( //D98D9FD6-FA46-4716-A769-F3451DFBE4B4

@@ -31,8 +31,8 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 
 	public Rectangle StartRect { get; set; }
 
-	[DllImport("kernel32.dll")]
-	private static extern IntPtr GlobalFree(IntPtr intPtr);
+	[DllImport("ole32.dll")]
+	private static extern void ReleaseStgMedium(ref System.Runtime.InteropServices.ComTypes.STGMEDIUM medium);
 
 	internal ContainerDropTarget(ModeBase mode)
 	{
@@ -640,6 +640,7 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 						}
 					}
 					uipMode.StateReference.UpdateGridOnSelectChange = true;
+					result = true;
 				}
 				catch (Exception ex)
 				{
@@ -710,7 +711,7 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 			}
 			else
 			{
-				GlobalFree(medium.unionmember);
+				ReleaseStgMedium(ref medium);
 			}
 		}
 	}

@@ -890,6 +890,10 @@ namespace torneTec.Visualization.Layouter
                     dropTargetFound = parent;
                     StartNewDropTarget(e, dropTargetFound);
                   }
+                  else if (CurrentDropTarget != parent)
+                  {
+                    e.Effect = DragDropEffects.None;
+                  }
                 }
                 else
                 {

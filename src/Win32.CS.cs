@@ -94,7 +94,11 @@ namespace torneTec.Visualization.Layouter
         /// <param name="hwnd">Window handle</param>
         /// <param name="rect">Rectangle of window dimension</param>
         /// <returns>True if succesful</returns>
-        [DllImport("user32.dll")]
-        internal static extern bool GetWindowRect(IntPtr hwnd, out Rectangle rect);
+        internal static bool GetWindowRect(IntPtr hwnd, out Rectangle rect)
+        {
+            bool result = GetWindowRect(hwnd, out RECT r);
+            rect = Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom);
+            return result;
+        }
     }
 }

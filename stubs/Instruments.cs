@@ -996,7 +996,7 @@ namespace torneTec.Visualization.Instruments
 
 		public bool SupportsChangeType { get; }
 		public int MaxConnections { get; }
-		public IVariableCharacteristicsSet SupportedMainVariable { get; }
+		public IVariableCharacteristicsSet SupportedMainVariable { get; set; }
 		public IVariableCharacteristicsSet SupportedVariableCharacteristics { get; }
 
 		/// <summary>The supported data types; null = all.</summary>

@@ -91,6 +91,7 @@ namespace UipBase.Tests
 				((AddVariableDialog)f).VariableList.SelectedItem = host.Var("Enabled");
 				((AddVariableDialog)f).OkButton.PerformClick();
 			});
+			((InstrumentAttributes)b.InstrumentAttributes).SupportedMainVariable = null;
 			Menus.Click(host, 120, 30, "AddVariables");
 			Assert.Equal("Counter,Speed,Enabled", Names(b));
 			Assert.Equal(new[] { "Start Add", "End Add" }, host.Notifier.Records);

@@ -55,6 +55,8 @@ namespace UipBase.Tests
 			Menus.Click(host, 120, 20, "CopyVariables");
 			Assert.Equal("-", States(Menus.Open(host, 70, 20), "PasteVariables"));
 			Assert.Equal("+", States(Menus.Open(host, 20, 20), "PasteVariables"));
+			host.Selector.FavoriteInstruments.Remove(host.Lamp);
+			Assert.Equal("+", States(Menus.Open(host, 70, 20), "CopyToInstrument"));
 			host.Mode.HandleCommandMessage("Visualization.UipBase.SelectAllInstruments");
 			Assert.Equal("++0++-+++++00", States(Menus.Open(host, 70, 20), Items));
 			host.Layout.Client.RemoveComponent(1);
@@ -64,6 +66,11 @@ namespace UipBase.Tests
 			Assert.Equal("--", States(Menus.Open(host, 120, 20), "AddVariables", "PasteVariables"));
 			rec.IsActive = false;
 			Assert.Equal("0+", States(Menus.Open(host, 120, 20), "Instruments", "menuItemAdjustValues"));
+			host.Layout.Client.RemoveComponent(0);
+			host.Layout.Selection.DeselectAll();
+			lamp.Select();
+			((ConnectionObject)lamp.ConnectionObject).SelectVariables(new[] { host.Var("Speed") });
+			Assert.True(host.Mode.HandleCommandMessage("Visualization.UipBase.AddVariable"));
 		}
 
 		/// <summary>Jobs 5, 6, 9: locked mode disables cutting, deleting, connecting, grouping, pasting and switching.</summary>
@@ -244,6 +251,17 @@ namespace UipBase.Tests
 			Assert.Null(ClipboardDataHelper.GetInstrumentSelectionFromDataObject(garbage));
 			Assert.Equal(0, garbage.Position);
 			Assert.Null(ClipboardDataHelper.GetInstrumentSelectionFromDataObject(new byte[32]));
+			Assert.Null(ClipboardDataHelper.GetInstrumentSelectionFromDataObject(Stream(ClipboardDataHelper.ManagedDataStamp, typeof(Marker), new Marker())));
+			Assert.False(Marker.Built);
+		}
+
+		[Serializable]
+		private sealed class Marker
+		{
+			public static bool Built;
+
+			[System.Runtime.Serialization.OnDeserialized]
+			private void Deserialized(System.Runtime.Serialization.StreamingContext context) => Built = true;
 		}
 
 		/// <summary>Job 10: copying a group's child copies the group; copying variables takes each instrument's selected ones.</summary>

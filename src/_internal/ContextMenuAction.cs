@@ -103,6 +103,8 @@ namespace torneTec.Visualization.Layouter._internal
                 {
                     Items.Remove(menuItemDropDownSeparator);
                     Items.Remove(menuItemDropDownList);
+                    menuItemDropDownSeparator.Dispose();
+                    menuItemDropDownList.Dispose();
                     menuItemDropDownList = null;
                     menuItemDropDownSeparator = null;
                 }

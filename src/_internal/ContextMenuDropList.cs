@@ -255,6 +255,7 @@ namespace torneTec.Visualization.Layouter._internal {
                 var variableInfos = VariableHelpers.GetVariablesFromInstruments(sourceInstrumentsTmp, true, true);
                 if (variableInfos != null) {
                     this.AddInstruments(this.uipMode.InstrumentSelector.FavoriteInstruments.ToArray(), variableInfos, this.Items, this.MenuItemClickedCopyToInstrument);
+                    var favoriteFound = this.Items.Count > 0;
                     if (this.Items.Count == 0) {
                         var tmp = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
                         this.Items.Add(tmp);
@@ -270,9 +271,9 @@ namespace torneTec.Visualization.Layouter._internal {
                             this.Items.Add(cat);
                         }
                     }
-                    // The separator counts as an item, so the menu is enabled only with at least
-                    // three items. For example, two matching favorites plus the separator make 3.
-                    this.Enabled = this.Items.Count > 2;
+                    // The menu is enabled when a favorite matches or a category follows the separator,
+                    // which with the no-favorite entry makes at least three items.
+                    this.Enabled = favoriteFound || this.Items.Count > 2;
                     VariableHelpers.Release(variableInfos);
                 }
             }
@@ -418,10 +419,11 @@ namespace torneTec.Visualization.Layouter._internal {
             if (sender is ToolStripMenuItem def) {
                 var defInstrument = (ILibraryElement)def.Tag;
                 var mousePos = this.uipMode.StateReference.DropPoint;
-                // This uses the same (-1, -1) convention as GetCreationRectangle, but the scroll
-                // offset is only added, never subtracted first.
+                // This uses the same (-1, -1) convention as GetCreationRectangle: the drop rect
+                // already includes scrolling, so the offset is subtracted before it is added below.
                 if (mousePos.X is -1 && mousePos.Y is -1) {
                     mousePos = this.uipMode.DragAndDropManager.ContainerDropTarget.DropRect.Location;
+                    mousePos.Offset(-this.uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset.X, -this.uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset.Y);
                 } else {
                     this.uipMode.ScreenToClient(ref mousePos);
                     mousePos.Offset(-(defInstrument.DefaultSize.Width / 2), -(defInstrument.DefaultSize.Height / 2));

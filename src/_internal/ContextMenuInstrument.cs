@@ -209,12 +209,12 @@ namespace torneTec.Visualization.Layouter._internal
                 }
               }
 
-              if (processControl.IsVariableCopyAllowed(hitInstrument))
+              if (processControl != null && processControl.IsVariableCopyAllowed(hitInstrument))
               {
                 menuItemCopyVariables.Enabled = true;
               }
 
-              if (processControl.IsVariablePasteAllowed(hitInstrument))
+              if (processControl != null && processControl.IsVariablePasteAllowed(hitInstrument))
               {
                 menuItemAddVariables.Enabled = true;
               }
@@ -586,7 +586,7 @@ namespace torneTec.Visualization.Layouter._internal
 
     /// <summary>
     /// The filter starts from the main-variable characteristics of the first selected instrument,
-    /// or its general characteristics when that list is empty. It is then intersected with each
+    /// or its general characteristics when that list is missing or empty. It is then intersected with each
     /// other selected instrument's characteristics. For example, {A,B,C} and {B,C,D} leave {B,C}.
     /// </summary>
     private void VariablesAdd_Click(object sender, EventArgs e)
@@ -606,7 +606,7 @@ namespace torneTec.Visualization.Layouter._internal
           List<VaVariableCharacteristicsConstants> filter =
            instrumentAttributes.SupportedMainVariable?.VariableCharacteristics?.ToList();
 
-          if (filter?.Count == 0)
+          if (filter == null || filter.Count == 0)
           {
             filter = instrumentAttributes.SupportedVariableCharacteristics?.VariableCharacteristics?.ToList();
           }
