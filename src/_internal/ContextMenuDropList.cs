@@ -423,7 +423,7 @@ namespace torneTec.Visualization.Layouter._internal {
                 // already includes scrolling, so the offset is subtracted before it is added below.
                 if (mousePos.X is -1 && mousePos.Y is -1) {
                     mousePos = this.uipMode.DragAndDropManager.ContainerDropTarget.DropRect.Location;
-                    mousePos.Offset(-this.uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset.X, -this.uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset.Y);
+                    mousePos -= new Size(this.uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset);
                 } else {
                     this.uipMode.ScreenToClient(ref mousePos);
                     mousePos.Offset(-(defInstrument.DefaultSize.Width / 2), -(defInstrument.DefaultSize.Height / 2));
