@@ -34,7 +34,7 @@ namespace torneTec.Visualization.Layouter
 
 
         /// <summary>
-        /// Returns whether the IMixedModeMode allows rubber band selection for group instrument children.
+        /// Returns whether the IMixedMode allows rubber band selection for group instrument children.
         /// </summary>
         /// <param name="instrument">The instrument.</param>
         /// <returns>True if allowed.</returns>
@@ -259,13 +259,13 @@ namespace torneTec.Visualization.Layouter
         {
             // Automation bypasses the feature level check; user requests need the full feature
             // level.
-            bool variant = VisualizationFeatures.Full | fromAutomation;
+            bool allowed = VisualizationFeatures.Full | fromAutomation;
 
-            if (variant)
+            if (allowed)
             {
                 // A null instrument is refused whenever a mode is installed, and without an
                 // installed mode everything is refused.
-                variant = (instrument != null);
+                allowed = (instrument != null);
 
                 IUserInputProcessor uip = GetCurrentUipMode();
                 if (uip != null)
@@ -274,23 +274,23 @@ namespace torneTec.Visualization.Layouter
                     // children are refused in either case because the group is deleted instead.
                     if (uip is ILockedMode && fromAutomation == false)
                     {
-                        variant = false;
+                        allowed = false;
                     }
                     else
                     {
                         if ((instrument as InstrumentCore)?.Parent is IGroupInstrumentCore)
                         {
-                            variant = false;
+                            allowed = false;
                         }
                     }
                 }
                 else
                 {
-                    variant = false;
+                    allowed = false;
                 }
             }
 
-            return variant;
+            return allowed;
         }
 
 

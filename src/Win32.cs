@@ -23,38 +23,38 @@ namespace torneTec.Visualization.Layouter
         internal const int GWL_STYLE = -16;
 
         /// <summary> Scrollbar code for horizontal scrollbar </summary>
-        internal const int HTHSCROLL = (int)6;
+        internal const int HTHSCROLL = 6;
 
         /// <summary> Scrollbar code for vertical scrollbar </summary>
-        internal const int HTVSCROLL = (int)7;
-        internal const int VK_DELETE = (int)0x2E;
-        internal const int VK_ESC = (int)0x1B;
+        internal const int HTVSCROLL = 7;
+        internal const int VK_DELETE = 0x2E;
+        internal const int VK_ESC = 0x1B;
 
-        internal const int VK_SHIFT = (int)0x10;
+        internal const int VK_SHIFT = 0x10;
 
-        internal const int VK_TAB = (int)0x09;
+        internal const int VK_TAB = 0x09;
 
-        internal const int WM_APP = (int)0x8000;
+        internal const int WM_APP = 0x8000;
 
-        internal const int WM_KEYFIRST = (int)0x100;
+        internal const int WM_KEYFIRST = 0x100;
 
-        internal const int WM_KEYLAST = (int)0x108;
+        internal const int WM_KEYLAST = 0x108;
 
         // Windows Message defines
         /// <summary> Windows Message IDs </summary>
-        internal const int WM_KEYUP = (int)0x101;
+        internal const int WM_KEYUP = 0x101;
 
-        internal const int WM_MOUSEHOVER = (int)0x2A1;
+        internal const int WM_MOUSEHOVER = 0x2A1;
 
-        internal const int WM_MOUSELEAVE = (int)0x2A3;
+        internal const int WM_MOUSELEAVE = 0x2A3;
 
-        internal const int WM_MOUSEWHEEL = (int)0x20A;
+        internal const int WM_MOUSEWHEEL = 0x20A;
 
         /// <summary> Windowstyle: Horizontal Scrollbar</summary>
-        internal const uint WS_HSCROLL = (uint)0x100000;
+        internal const uint WS_HSCROLL = 0x100000;
 
         /// <summary> Windowstyle: Vertical Scrollbar</summary>
-        internal const uint WS_VSCROLL = (uint)0x200000;
+        internal const uint WS_VSCROLL = 0x200000;
 
         /// <summary> Get parent of window</summary>
         /// <param name="hwnd">The window</param>
