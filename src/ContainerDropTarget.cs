@@ -22,7 +22,7 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 
 	private readonly List<int> observeKeyCodes = new List<int>
 	{
-		9, 49, 50, 51, 52, 53, 54, 55, 56, 57
+		Win32.VK_TAB, 49, 50, 51, 52, 53, 54, 55, 56, 57
 	};
 
 	public Rectangle DropRect { get; set; }
@@ -85,7 +85,7 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 			bool allowInteract = false;
 			ClearDragEventArgs();
 			Point position = Cursor.Position;
-			Point point = position;
+			Point screenPosition = position;
 			if (e.Data.GetDataPresent(ClipboardDataFormats.InstrumentSelectionReference) || e.Data.GetDataPresent(ClipboardDataFormats.LibraryElementData))
 			{
 				if (e.Data is IClipboardDataContainer dataContainer)
@@ -100,57 +100,56 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 							startRect = uipMode.DragAndDropManager.DragImage.StartPosition;
 						}
 						uipMode.ScreenToClient(ref position);
-						ContextMenuStrip contextMenuStrip = null;
+						ContextMenuStrip instrumentMenu = null;
 						if (uipMode.DragAndDropManager.DetermineDropTarget(position, e) is InstrumentCore instrumentCore)
 						{
-							contextMenuStrip = instrumentCore.GetContextMenuDragDrop(position, e);
+							instrumentMenu = instrumentCore.GetContextMenuDragDrop(position, e);
 						}
-						bool flag = true;
-						ContextMenuStrip contextMenuStrip2 = uipMode.GetContextMenuAction(e, transparentOnly: true);
-						ContextMenuStrip contextMenuStrip3 = new ContextMenuStrip();
-						if (contextMenuStrip2.Items.Count > 0)
+						bool actionMenuEmpty = true;
+						ContextMenuStrip actionMenu = uipMode.GetContextMenuAction(e, transparentOnly: true);
+						ContextMenuStrip dropMenu = new ContextMenuStrip();
+						if (actionMenu.Items.Count > 0)
 						{
-							flag = false;
-							for (int num = contextMenuStrip2.Items.Count - 1; num >= 0; num--)
+							actionMenuEmpty = false;
+							for (int i = actionMenu.Items.Count - 1; i >= 0; i--)
 							{
-								if (contextMenuStrip2.Items[num] is ToolStripMenuItem toolStripMenuItem)
+								if (actionMenu.Items[i] is ToolStripMenuItem toolStripMenuItem)
 								{
-									ToolStripMenuItem toolStripMenuItem2 = new ToolStripMenuItem
+									ToolStripMenuItem menuItem = new ToolStripMenuItem
 									{
 										Text = toolStripMenuItem.Text,
 										Name = toolStripMenuItem.Name
 									};
-									ToolStripMenuItem toolStripMenuItem3 = toolStripMenuItem2;
-									toolStripMenuItem3.Click += (EventHandler)toolStripMenuItem.Tag;
-									toolStripMenuItem3.Font = toolStripMenuItem.Font;
-									toolStripMenuItem3.DropDown = toolStripMenuItem.DropDown;
-									contextMenuStrip3.Items.Insert(0, toolStripMenuItem3);
+									menuItem.Click += (EventHandler)toolStripMenuItem.Tag;
+									menuItem.Font = toolStripMenuItem.Font;
+									menuItem.DropDown = toolStripMenuItem.DropDown;
+									dropMenu.Items.Insert(0, menuItem);
 								}
 								else
 								{
-									contextMenuStrip3.Items.Insert(0, new ToolStripSeparator());
+									dropMenu.Items.Insert(0, new ToolStripSeparator());
 								}
 							}
 						}
-						if (contextMenuStrip != null && contextMenuStrip.Items.Count > 0)
+						if (instrumentMenu != null && instrumentMenu.Items.Count > 0)
 						{
-							int num2 = 0;
-							if (contextMenuStrip3.Items.Count > 0)
+							int insertIndex = 0;
+							if (dropMenu.Items.Count > 0)
 							{
-								num2 = contextMenuStrip3.Items.Count - 1;
+								insertIndex = dropMenu.Items.Count - 1;
 							}
-							for (int num3 = contextMenuStrip.Items.Count - 1; num3 >= 0; num3--)
+							for (int i = instrumentMenu.Items.Count - 1; i >= 0; i--)
 							{
-								if (!flag)
+								if (!actionMenuEmpty)
 								{
-									Font font = new Font(contextMenuStrip.Items[num3].Font, FontStyle.Regular);
-									contextMenuStrip.Items[num3].Font = font;
+									Font font = new Font(instrumentMenu.Items[i].Font, FontStyle.Regular);
+									instrumentMenu.Items[i].Font = font;
 								}
-								contextMenuStrip3.Items.Insert(num2++, contextMenuStrip.Items[num3]);
+								dropMenu.Items.Insert(insertIndex++, instrumentMenu.Items[i]);
 							}
-							contextMenuStrip3.Items.Insert(num2, new ToolStripSeparator());
+							dropMenu.Items.Insert(insertIndex, new ToolStripSeparator());
 						}
-						contextMenuStrip3.Show(point);
+						dropMenu.Show(screenPosition);
 						e.Effect = DragDropEffects.None;
 						uipMode.Reset(allowInteract: true);
 						currentDragEventArgs = e;
@@ -183,9 +182,9 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 						for (int i = 0; i < instrumentClipboardData.Count; i++)
 						{
 							IInstrumentData item = instrumentClipboardData.GetItem(i);
-							Rectangle position2 = uipMode.DragAndDropManager.DragImage.Position;
-							position2.X += containerWindowPosition.ScrollManager.ScrollOffset.X;
-							position2.Y += containerWindowPosition.ScrollManager.ScrollOffset.Y;
+							Rectangle dropPosition = uipMode.DragAndDropManager.DragImage.Position;
+							dropPosition.X += containerWindowPosition.ScrollManager.ScrollOffset.X;
+							dropPosition.Y += containerWindowPosition.ScrollManager.ScrollOffset.Y;
 							if (item.ManagedStream == null)
 							{
 								continue;
@@ -194,28 +193,28 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 							{
 								AssemblyFormat = FormatterAssemblyStyle.Simple
 							}.Deserialize(item.ManagedStream);
-							InstrumentManager container_Int2 = uipMode.Container_Int;
-							uipMode.GetSnapRect(ref position2, InstrRegionType.Client);
+							InstrumentManager container = uipMode.Container_Int;
+							uipMode.GetSnapRect(ref dropPosition, InstrRegionType.Client);
 							uipMode.ActivateContainerWindow();
-							IUndoStack undoStack = container_Int2.StartUndoStack(Resources.UNDO_InstrumentCreate);
+							IUndoStack undoStack = container.StartUndoStack(Resources.UNDO_InstrumentCreate);
 							uipMode.StateReference.UpdateGridOnSelectChange = false;
 							Rectangle[] rectangles = uipMode.DragAndDropManager.DragImage.Rectangles;
 							for (int j = 0; j < uipMode.StateReference.InstrumentsToCreate; j++)
 							{
-								Rectangle rect2 = rectangles[j];
-								rect2.X += position2.X;
-								rect2.Y += position2.Y;
-								object instrument = libraryElement.CreateInstrument(uipMode.Container_Int, rect2, null);
+								Rectangle instrumentRect = rectangles[j];
+								instrumentRect.X += dropPosition.X;
+								instrumentRect.Y += dropPosition.Y;
+								object instrument = libraryElement.CreateInstrument(uipMode.Container_Int, instrumentRect, null);
 								if (instrument == null)
 								{
 									continue;
 								}
 								if (!(instrument is InstrumentCore) && instrument is IEnumerable enumerable)
 								{
-									container_Int2.Selection.DeselectAll();
-									foreach (object item2 in enumerable)
+									container.Selection.DeselectAll();
+									foreach (object createdItem in enumerable)
 									{
-										(item2 as InstrumentCore)?.Select(primary: true);
+										(createdItem as InstrumentCore)?.Select(primary: true);
 									}
 									continue;
 								}
@@ -243,11 +242,11 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 			{
 				if (uipMode.StateReference.RBDown)
 				{
-					uipMode.GetContextMenuAction(e, transparentOnly: false).Show(point);
+					uipMode.GetContextMenuAction(e, transparentOnly: false).Show(screenPosition);
 					e.Effect = DragDropEffects.None;
 					uipMode.Reset(allowInteract: true);
 					uipMode.ScreenToClient(ref position);
-					uipMode.StateReference.DropPoint = point;
+					uipMode.StateReference.DropPoint = screenPosition;
 					currentDragEventArgs = e;
 					return;
 				}
@@ -324,10 +323,10 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 						if (((IDataObject)clipboardDataContainer).GetDataPresent(ClipboardDataFormats.InstrumentSelectionReference))
 						{
 							uipMode.Container_Int.Selection.DeselectAll();
-							DragDataMergerInstrumentSelectionReference obj = (DragDataMergerInstrumentSelectionReference)e.Data.GetData(ClipboardDataFormats.InstrumentSelectionReference);
-							for (int i = 0; i < obj.DataCount; i++)
+							DragDataMergerInstrumentSelectionReference selectionReference = (DragDataMergerInstrumentSelectionReference)e.Data.GetData(ClipboardDataFormats.InstrumentSelectionReference);
+							for (int i = 0; i < selectionReference.DataCount; i++)
 							{
-								if (((object[])obj.Data)[i] is InstrumentCore instrumentCore)
+								if (((object[])selectionReference.Data)[i] is InstrumentCore instrumentCore)
 								{
 									list.Add(instrumentCore.ClientPosition);
 								}
@@ -348,14 +347,14 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 					}
 					else
 					{
-						List<Rectangle> list2 = new List<Rectangle>();
+						List<Rectangle> list = new List<Rectangle>();
 						foreach (InstrumentCore item in uipMode.Container_Int.Selection)
 						{
 							Rectangle clientPosition = item.ClientPosition;
 							clientPosition.Offset(-uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset.X, -uipMode.Container_Int.ContainerWindow.ScrollManager.ScrollOffset.Y);
-							list2.Add(clientPosition);
+							list.Add(clientPosition);
 						}
-						uipMode.DragAndDropManager.DragImage = uipMode.DragAndDropManager.CreateDragImage(list2);
+						uipMode.DragAndDropManager.DragImage = uipMode.DragAndDropManager.CreateDragImage(list);
 						clipboardDataContainer.DraggingStartPoint = uipMode.StateReference.ButtonDownPoint;
 						e.Effect = DragDropEffects.Move;
 					}
@@ -389,14 +388,14 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 			return;
 		}
 		e.Effect = DragDropEffects.None;
-		IDropDataExtractorCollection serviceFromServiceProvider = ModeBase.GetServiceFromServiceProvider<IDropDataExtractorCollection>();
-		if (serviceFromServiceProvider == null)
+		IDropDataExtractorCollection extractors = ModeBase.GetServiceFromServiceProvider<IDropDataExtractorCollection>();
+		if (extractors == null)
 		{
 			return;
 		}
-		foreach (IDropDataExtractor item2 in serviceFromServiceProvider.Items)
+		foreach (IDropDataExtractor item in extractors.Items)
 		{
-			if (item2.ISupported((DataObject)e.Data))
+			if (item.ISupported((DataObject)e.Data))
 			{
 				e.Effect = DragDropEffects.Copy | DragDropEffects.Link;
 				break;
@@ -420,8 +419,8 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 	public void OnDragOver(DragEventArgs e)
 	{
 		e.Effect = DragDropEffects.None;
-		bool flag = e.Data.GetDataPresent(ClipboardDataFormats.LibraryElementData) && e.Data.GetData(ClipboardDataFormats.LibraryElementData) is IInstrumentClipboardData;
-		if (((e.KeyState & 1) == 1 || (e.KeyState & 2) == 2) && (e.Data.GetDataPresent(ClipboardDataFormats.InstrumentSelectionReference) || flag))
+		bool isLibraryElementData = e.Data.GetDataPresent(ClipboardDataFormats.LibraryElementData) && e.Data.GetData(ClipboardDataFormats.LibraryElementData) is IInstrumentClipboardData;
+		if (((e.KeyState & 1) == 1 || (e.KeyState & 2) == 2) && (e.Data.GetDataPresent(ClipboardDataFormats.InstrumentSelectionReference) || isLibraryElementData))
 		{
 			uipMode.StateReference.RBDown = (e.KeyState & 2) == 2;
 			if (e.Data is IClipboardDataContainer clipboardDataContainer)
@@ -464,7 +463,7 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 							uipMode.DragAndDropManager.DragImage.Enabled = true;
 							uipMode.DragAndDropManager.DragImage.Invalidate();
 						}
-						if (flag)
+						if (isLibraryElementData)
 						{
 							uipMode.DragAndDropManager.DragImage.Mode = uipMode.StateReference.AlignmentMode;
 							uipMode.DragAndDropManager.DragImage.MultiplyAmmount = uipMode.StateReference.InstrumentsToCreate;
@@ -500,22 +499,22 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 		else
 		{
 			e.Effect = DragDropEffects.None;
-			bool flag2 = false;
+			bool dropSupported = false;
 			IVaVariableInfos variableInfos = uipMode.DragAndDropManager.GetVariableInfos(e.Data);
 			if (variableInfos != null)
 			{
 				if (VisualizationFeatures.Full)
 				{
-					for (int i = 0; i < variableInfos.Count && !flag2; i++)
+					for (int i = 0; i < variableInfos.Count && !dropSupported; i++)
 					{
 						IVaVariableInfo variableInfo = variableInfos.Item(i);
 						if (uipMode.InstrumentationProcessControl.IsVariableTypeSupported(variableInfo))
 						{
-							flag2 = true;
+							dropSupported = true;
 						}
 					}
 				}
-				if (flag2)
+				if (dropSupported)
 				{
 					if ((e.KeyState & 2) == 2)
 					{
@@ -527,19 +526,19 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 			}
 			if (e.Data.GetDataPresent(ClipboardDataFormats.LayoutGenerationData) && VisualizationFeatures.Full)
 			{
-				flag2 = true;
+				dropSupported = true;
 				e.Effect = DragDropEffects.Move | DragDropEffects.Copy;
 			}
-			if (!flag2)
+			if (!dropSupported)
 			{
 				e.Effect = DragDropEffects.None;
-				IDropDataExtractorCollection serviceFromServiceProvider = ModeBase.GetServiceFromServiceProvider<IDropDataExtractorCollection>();
-				if (serviceFromServiceProvider == null)
+				IDropDataExtractorCollection extractors = ModeBase.GetServiceFromServiceProvider<IDropDataExtractorCollection>();
+				if (extractors == null)
 				{
 					return;
 				}
 				{
-					foreach (IDropDataExtractor item in serviceFromServiceProvider.Items)
+					foreach (IDropDataExtractor item in extractors.Items)
 					{
 						if (item.ISupported((DataObject)e.Data))
 						{
@@ -569,28 +568,28 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 		{
 			Rectangle dropRect = DropRect;
 			Rectangle startRect = StartRect;
-			Point zero = Point.Empty;
-			zero.X = dropRect.X - startRect.X;
-			zero.Y = dropRect.Y - startRect.Y;
+			Point offset = Point.Empty;
+			offset.X = dropRect.X - startRect.X;
+			offset.Y = dropRect.Y - startRect.Y;
 			if (e.Data.GetData(ClipboardDataFormats.InstrumentSelectionReference) is DragDataMergerInstrumentSelectionReference dragDataMergerInstrumentSelectionReference)
 			{
-				bool flag = clipboardDataContainer.DraggingStartContainer == uipMode.Container_Int;
+				bool sameContainer = clipboardDataContainer.DraggingStartContainer == uipMode.Container_Int;
 				InstrumentManager container_Int = uipMode.Container_Int;
 				dropRect.Offset((!(container_Int?.ContainerWindow?.ScrollManager?.ScrollOffset).HasValue) ? Point.Empty : ((Point)container_Int?.ContainerWindow?.ScrollManager?.ScrollOffset));
 				try
 				{
 					uipMode.StateReference.UpdateGridOnSelectChange = dragDataMergerInstrumentSelectionReference.DataCount <= 1;
-					if ((e.Effect == DragDropEffects.Move && !flag) || e.Effect == DragDropEffects.Copy)
+					if ((e.Effect == DragDropEffects.Move && !sameContainer) || e.Effect == DragDropEffects.Copy)
 					{
 						container_Int.ContainerWindow.TransparentWindow.AllowInvalidate = false;
 						IUndoStack undoStack = container_Int.StartUndoStack(Resources.UNDO_InstrumentCreate);
 						uipMode.PasteDataObject(e.Data, withConnections, dropRect.Location);
 						if (e.Effect == DragDropEffects.Move && clipboardDataContainer.DraggingStartContainer is InstrumentManager startContainer)
 						{
-							IInstrumentCore[] array = startContainer.Selection.ToArray();
-							for (int num = array.Length - 1; num >= 0; num--)
+							IInstrumentCore[] selectedInstruments = startContainer.Selection.ToArray();
+							for (int i = selectedInstruments.Length - 1; i >= 0; i--)
 							{
-								array[num]?.Delete();
+								selectedInstruments[i]?.Delete();
 							}
 						}
 						container_Int.ContainerWindow.TransparentWindow.AllowInvalidate = true;
@@ -603,40 +602,40 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 					{
 						container_Int.ContainerWindow.TransparentWindow.AllowInvalidate = false;
 						container_Int.AllowUpdateSortPos = false;
-						IUndoStack undoStack2 = null;
+						IUndoStack undoStack = null;
 						if (container_Int.UseUndoStack)
 						{
-							undoStack2 = container_Int.StartUndoStack(Resources.UNDO_InstrumentMove);
-							if (undoStack2 != null)
+							undoStack = container_Int.StartUndoStack(Resources.UNDO_InstrumentMove);
+							if (undoStack != null)
 							{
 								container_Int.UseUndoStack = false;
-								undoStack2.Add(new PositionChangedObject((dragDataMergerInstrumentSelectionReference.Data as object[])));
+								undoStack.Add(new PositionChangedObject((dragDataMergerInstrumentSelectionReference.Data as object[])));
 							}
 						}
-						object[] array = (object[])dragDataMergerInstrumentSelectionReference.Data;
-						foreach (object obj in array)
+						object[] instruments = (object[])dragDataMergerInstrumentSelectionReference.Data;
+						foreach (object item in instruments)
 						{
-							if (obj is InstrumentCore instrumentCore && uipMode.InstrumentationProcessControl.IsMovingAllowed(instrumentCore))
+							if (item is InstrumentCore instrumentCore && uipMode.InstrumentationProcessControl.IsMovingAllowed(instrumentCore))
 							{
 								Rectangle clientPosition = instrumentCore.ClientPosition;
-								clientPosition.X += zero.X;
-								clientPosition.Y += zero.Y;
+								clientPosition.X += offset.X;
+								clientPosition.Y += offset.Y;
 								instrumentCore.ClientPosition = clientPosition;
 								instrumentCore.NotifyChildWindowsChanged();
 							}
 						}
 						container_Int.AllowUpdateSortPos = true;
-						container_Int.UpdateSelectionInstrumentPosition(new Size(zero.X, zero.Y));
+						container_Int.UpdateSelectionInstrumentPosition(new Size(offset.X, offset.Y));
 						container_Int.ContainerWindow.TransparentWindow.AllowInvalidate = true;
 						container_Int.EnableWindowUpdate();
 						Rectangle rect = StartRect;
 						((Control)container_Int.ContainerWindow).Invalidate(rect);
-						rect.Offset(zero);
+						rect.Offset(offset);
 						((Control)container_Int.ContainerWindow).Invalidate(rect);
-						if (undoStack2 != null)
+						if (undoStack != null)
 						{
 							container_Int.UseUndoStack = true;
-							undoStack2.StopRecording();
+							undoStack.StopRecording();
 						}
 					}
 					uipMode.StateReference.UpdateGridOnSelectChange = true;
@@ -648,7 +647,7 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 				}
 				finally
 				{
-					if (!flag)
+					if (!sameContainer)
 					{
 						int index = GetConnectionSerializer(out var serializer, uipMode.Container_Int);
 						if (serializer != null)
@@ -676,17 +675,16 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 
 	private int GetKeyPress()
 	{
-		short num = 0;
+		short keyState = 0;
 		int i = 0;
-		while (i < observeKeyCodes.Count && num == 0)
+		while (i < observeKeyCodes.Count && keyState == 0)
 		{
-			num = Win32.GetAsyncKeyState(observeKeyCodes[i]);
+			keyState = Win32.GetAsyncKeyState(observeKeyCodes[i]);
 			i++;
 		}
-		if ((num & 1) != 0)
+		if ((keyState & 1) != 0)
 		{
-			int result = observeKeyCodes[i - 1];
-			return result;
+			return observeKeyCodes[i - 1];
 		}
 		return 0;
 	}
@@ -694,12 +692,12 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 	private void ReleaseComDataObject(IDataObject data)
 	{
 		System.Runtime.InteropServices.ComTypes.IEnumFORMATETC enumFORMATETC = ((System.Runtime.InteropServices.ComTypes.IDataObject)data).EnumFormatEtc(System.Runtime.InteropServices.ComTypes.DATADIR.DATADIR_GET);
-		System.Runtime.InteropServices.ComTypes.FORMATETC[] array = new System.Runtime.InteropServices.ComTypes.FORMATETC[10];
-		int[] array2 = new int[1];
-		enumFORMATETC.Next(10, array, array2);
-		for (int i = 0; i < array2[0]; i++)
+		System.Runtime.InteropServices.ComTypes.FORMATETC[] formats = new System.Runtime.InteropServices.ComTypes.FORMATETC[10];
+		int[] fetched = new int[1];
+		enumFORMATETC.Next(10, formats, fetched);
+		for (int i = 0; i < fetched[0]; i++)
 		{
-			System.Runtime.InteropServices.ComTypes.FORMATETC format = array[i];
+			System.Runtime.InteropServices.ComTypes.FORMATETC format = formats[i];
 			((System.Runtime.InteropServices.ComTypes.IDataObject)data).GetData(ref format, out var medium);
 			if (medium.pUnkForRelease != null)
 			{
@@ -718,13 +716,13 @@ internal sealed class ContainerDropTarget : IExtendedDropTarget
 
 	private void UseExternalExtractor(DataObject data)
 	{
-		IDropDataExtractorCollection serviceFromServiceProvider = ModeBase.GetServiceFromServiceProvider<IDropDataExtractorCollection>();
-		if (serviceFromServiceProvider == null)
+		IDropDataExtractorCollection extractors = ModeBase.GetServiceFromServiceProvider<IDropDataExtractorCollection>();
+		if (extractors == null)
 		{
 			return;
 		}
 		List<ILibraryElement> list = null;
-		foreach (IDropDataExtractor item in serviceFromServiceProvider.Items)
+		foreach (IDropDataExtractor item in extractors.Items)
 		{
 			if (item.ISupported(data))
 			{
