@@ -98,11 +98,11 @@ namespace torneTec.Visualization.Layouter
                                 Type type;
                                 var formatter = new BinaryFormatter { Binder = new ClipboardDataBinder() };
                                 type = (Type)formatter.Deserialize(stream);
-                                object obj = formatter.Deserialize(stream);
+                                object deserialized = formatter.Deserialize(stream);
 
-                                if (obj.GetType() == type)
+                                if (deserialized.GetType() == type)
                                 {
-                                    result = obj as InstrumentClipboardData;
+                                    result = deserialized as InstrumentClipboardData;
                                 }
                             }
                             catch (Exception) { }
@@ -133,8 +133,7 @@ namespace torneTec.Visualization.Layouter
 
         private static void FillDataObject(IDataObject dataObj, InstrumentManager currentContainer)
         {
-            var checkCount = currentContainer.Selection.Count - 1;
-            for (var index = checkCount; index >= 0; index--)
+            for (var index = currentContainer.Selection.Count - 1; index >= 0; index--)
             {
                 var instrCore = currentContainer.Selection.GetItem(index) as InstrumentCore;
                 if (instrCore?.Parent != null && instrCore.Parent.GetType() == typeof(GroupInstrumentCore))

@@ -72,10 +72,10 @@ namespace torneTec.Visualization.Layouter
         if (data.Format == ClipboardDataFormats.InstrumentSelectionData ||
           data.Format == ClipboardDataFormats.InstrumentSelectionReference)
         {
-          InstrumentCore groupInstrument = instrument as InstrumentCore;
-          if (groupInstrument != null)
+          InstrumentCore instrumentCore = instrument as InstrumentCore;
+          if (instrumentCore != null)
           {
-            data.Append(groupInstrument);
+            data.Append(instrumentCore);
           }
         }
       }
@@ -166,8 +166,7 @@ namespace torneTec.Visualization.Layouter
 
     internal Control GetControlForDragAndDrop()
     {
-      Control owner = (Control)this.uipMode.Container_Int.ContainerWindow;
-      return owner;
+      return (Control)this.uipMode.Container_Int.ContainerWindow;
     }
 
     internal object GetDataObject(IVaVariableInfos vvi)
@@ -484,9 +483,9 @@ namespace torneTec.Visualization.Layouter
                 {
                   DragDataManager.DoDragDrop(GetControlForDragAndDrop(), dragDataProvider);
 
-                  InstrumentCore currentDropTargetIsInstrument = CurrentDropTarget as InstrumentCore;
-                  if (currentDropTargetIsInstrument != null)
-                    currentDropTargetIsInstrument.SensitiveRegion.Enabled = false;
+                  InstrumentCore dropTargetInstrument = CurrentDropTarget as InstrumentCore;
+                  if (dropTargetInstrument != null)
+                    dropTargetInstrument.SensitiveRegion.Enabled = false;
                 }
               }
             }
@@ -651,8 +650,7 @@ namespace torneTec.Visualization.Layouter
             // always the next remaining item.
             for (int i = cmsDragDrop.Items.Count - 1; i >= 0; i--)
             {
-              ToolStripItem item = cmsDragDrop.Items[0];
-              cms.Items.Add(item);
+              cms.Items.Add(cmsDragDrop.Items[0]);
             }
             cms.Items.Add(new ToolStripSeparator());
           }
@@ -675,18 +673,18 @@ namespace torneTec.Visualization.Layouter
 
       // The target instrument is selected before the drop is delegated, using the process control
       // path if present.
-      InstrumentCore currentDropTargetIsInstrument = CurrentDropTarget as InstrumentCore;
-      if (currentDropTargetIsInstrument != null)
-        if (!currentDropTargetIsInstrument.IsSelected())
+      InstrumentCore dropTargetInstrument = CurrentDropTarget as InstrumentCore;
+      if (dropTargetInstrument != null)
+        if (!dropTargetInstrument.IsSelected())
         {
           if (uipMode.InstrumentationProcessControl != null)
           {
-            uipMode.QueryAndSelectInstrument(currentDropTargetIsInstrument, false, false,
+            uipMode.QueryAndSelectInstrument(dropTargetInstrument, false, false,
               InstrRegionType.ControlBmpRange, MouseButtons.None, false);
           }
           else
           {
-            currentDropTargetIsInstrument.Select(false);
+            dropTargetInstrument.Select(false);
           }
         }
 
@@ -880,9 +878,9 @@ namespace torneTec.Visualization.Layouter
               // If the hit instrument refuses the drop, its InstrumentDropParent may accept it
               // instead; this is the only fallback, and it applies only when the parent is not
               // already the current target.
-              if (dropTargetFound is InstrumentCore gmi)
+              if (dropTargetFound is InstrumentCore hitInstrument)
               {
-                InstrumentCore parent = gmi.InstrumentDropParent;
+                InstrumentCore parent = hitInstrument.InstrumentDropParent;
                 if (parent != null)
                 {
                   if ((CurrentDropTarget != parent) && parent.IsDropAllowed(e.Data))

@@ -49,13 +49,13 @@ namespace torneTec.Visualization.Layouter
             sList.Verify(true);
 
             // extend data object: set current point and container
-            ClipboardDataContainer clipbardContainer = dataObject as ClipboardDataContainer;
+            ClipboardDataContainer clipboardContainer = dataObject as ClipboardDataContainer;
             // Only a ClipboardDataContainer can carry the drag start point and source container;
             // other data objects get the instrument data alone.
-            if (clipbardContainer != null)
+            if (clipboardContainer != null)
             {
-                clipbardContainer.DraggingStartPoint = dragStartPoint;
-                clipbardContainer.DraggingStartContainer = currentContainer;
+                clipboardContainer.DraggingStartPoint = dragStartPoint;
+                clipboardContainer.DraggingStartContainer = currentContainer;
             }
 
             // get data object to fill
@@ -93,9 +93,9 @@ namespace torneTec.Visualization.Layouter
             // The first connectable instrument's variable collection is taken as the accumulator
             // and the later instruments' variables are added to that same collection.
             IVaVariableInfos variables = null;
-            foreach (object obj in sList.ByZOrder)
+            foreach (object item in sList.ByZOrder)
             {
-                IConnectableInstrument connectableInstrument = obj as IConnectableInstrument;
+                IConnectableInstrument connectableInstrument = item as IConnectableInstrument;
                 if (connectableInstrument != null)
                 {
                     if (variables == null)
@@ -116,9 +116,9 @@ namespace torneTec.Visualization.Layouter
             // instrument was found and a variable access manager is available.
             if (variables != null)
             {
-                var trkApp = VariableHelpers.GetVarAccessManager();
-                if (trkApp != null)
-                    trkApp.FillDataObject(variables, dataObject);
+                var varAccessManager = VariableHelpers.GetVarAccessManager();
+                if (varAccessManager != null)
+                    varAccessManager.FillDataObject(variables, dataObject);
             }
  
             // Checking every instrument parent has its required parent instrument

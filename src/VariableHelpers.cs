@@ -34,11 +34,11 @@ namespace torneTec.Visualization.Layouter
                     // element, while a null list returns an empty result.
                     for (var cIndex = 0; cIndex < vvi.Count; cIndex++)
                     {
-                        IVaVariableInfo v = vvi.Item(cIndex);
+                        IVaVariableInfo variable = vvi.Item(cIndex);
 
                         // Test each variable for data type and type
-                        if (!lib.IsMainVariableSupported((int)v.VariableCharacteristics) ||
-                            !lib.IsDataTypeSupported((int)v.DataType))
+                        if (!lib.IsMainVariableSupported((int)variable.VariableCharacteristics) ||
+                            !lib.IsDataTypeSupported((int)variable.DataType))
                         {
                             add = false;
                         }
@@ -91,9 +91,9 @@ namespace torneTec.Visualization.Layouter
                             }
                             else
                             {
-                                foreach (IVaVariableInfo vvi in childInfos)
+                                foreach (IVaVariableInfo variable in childInfos)
                                 {
-                                    infos.Add(vvi);
+                                    infos.Add(variable);
                                 }
                             }
                         }
@@ -139,9 +139,9 @@ namespace torneTec.Visualization.Layouter
                                 }
                                 else
                                 {
-                                    foreach (IVaVariableInfo vvi in curInfos)
+                                    foreach (IVaVariableInfo variable in curInfos)
                                     {
-                                        infos.Add(vvi);
+                                        infos.Add(variable);
                                     }
                                 }
                                 if (infos != null && infos.Count > 0)
@@ -191,9 +191,9 @@ namespace torneTec.Visualization.Layouter
                             }
                             else
                             {
-                                foreach (IVaVariableInfo vvi in childInfos)
+                                foreach (IVaVariableInfo variable in childInfos)
                                 {
-                                    result.Add(vvi);
+                                    result.Add(variable);
                                 }
                             }
                         }
@@ -224,9 +224,9 @@ namespace torneTec.Visualization.Layouter
                             }
                             else
                             {
-                                foreach (IVaVariableInfo vvi in curInfos)
+                                foreach (IVaVariableInfo variable in curInfos)
                                 {
-                                    result.Add(vvi);
+                                    result.Add(variable);
                                 }
                             }
                         }
