@@ -251,20 +251,20 @@ public class LockedMode : ModeBase, ILockedMode
 		region = InstrRegionType.None;
 		// Resize borders count only while no drag, rubber band or instrument-selector item is
 		// active.
-		bool flag = !StateReference.DraggingInsideContainer && !StateReference.DragStarted && StateReference.CurrentRubberBand == null && !InstrumentSelectorItemSelected;
-		IMessageProcessing message = QueryHitPointRecursive(Container_Int.ToplevelInstruments, point, flag, ref region);
+		bool considerResizeBorder = !StateReference.DraggingInsideContainer && !StateReference.DragStarted && StateReference.CurrentRubberBand == null && !InstrumentSelectorItemSelected;
+		IMessageProcessing message = QueryHitPointRecursive(Container_Int.ToplevelInstruments, point, considerResizeBorder, ref region);
 		InstrumentCore ic = (InstrumentCore)message;
-		if (flag)
+		if (considerResizeBorder)
 		{
-			// Unlike mixed mode, a null hit keeps the flag, so with nothing under the point the
+			// Unlike mixed mode, a null hit keeps considerResizeBorder, so with nothing under the point the
 			// borders of selected instruments can still match.
 			if (ic != null && !ic.IsSelected())
 			{
-				flag = false;
+				considerResizeBorder = false;
 			}
 			else if (InstrumentationProcessControl != null)
 			{
-				flag = InstrumentationProcessControl.IsResizingAllowed(ic);
+				considerResizeBorder = InstrumentationProcessControl.IsResizingAllowed(ic);
 			}
 		}
 		if (!IsResizeBorderRegion(region))
@@ -272,15 +272,15 @@ public class LockedMode : ModeBase, ILockedMode
 			// Both arguments are the point's X, so the stab finds selected instruments whose
 			// horizontal span contains that X; the loop runs from the end so later entries win.
 			List<InstrumentCore> list = Container_Int.SelectionTree.Stab(point.X, point.X);
-			for (int num = list.Count - 1; num >= 0; num--)
+			for (int i = list.Count - 1; i >= 0; i--)
 			{
-				InstrumentCore instrumentCore = list[num];
-				if (!(ic == instrumentCore) && flag && instrumentCore.ResizeBorder != null)
+				InstrumentCore instrumentCore = list[i];
+				if (ic != instrumentCore && considerResizeBorder && instrumentCore.ResizeBorder != null)
 				{
-					InstrRegionType instrRegionType = instrumentCore.ResizeBorder.QueryHitPoint(point, insideOnly: true);
-					if (IsResizeBorderRegion(instrRegionType))
+					InstrRegionType borderRegion = instrumentCore.ResizeBorder.QueryHitPoint(point, insideOnly: true);
+					if (IsResizeBorderRegion(borderRegion))
 					{
-						region = instrRegionType;
+						region = borderRegion;
 						ic = instrumentCore;
 						message = ic;
 						break;

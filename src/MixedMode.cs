@@ -76,10 +76,10 @@ public class MixedMode : ModeBase, IMixedMode
 				// the general selected-instrument bindings.
 				if (MoveAndResizeModeEnabled)
 				{
-					IKeyboardContext keyboardContext2 = new KeyboardContext();
-					keyboardContext2.SetContextID(KeyboardContextUipMixedMove);
-					keyboardContext2.SetParent(keyboardContext);
-					return keyboardContext2;
+					IKeyboardContext moveContext = new KeyboardContext();
+					moveContext.SetContextID(KeyboardContextUipMixedMove);
+					moveContext.SetParent(keyboardContext);
+					return moveContext;
 				}
 				return keyboardContext;
 			}
@@ -95,17 +95,16 @@ public class MixedMode : ModeBase, IMixedMode
 		// Counts as enabled only when the provider exists, is enabled and is checked.
 		get
 		{
-			IApplyPropertiesProvider iApplyPropertiesProvider = assignPropertiesProvider;
-			if (iApplyPropertiesProvider != null && iApplyPropertiesProvider.Enabled)
+			IApplyPropertiesProvider provider = assignPropertiesProvider;
+			if (provider != null && provider.Enabled)
 			{
-				return iApplyPropertiesProvider.Checked;
+				return provider.Checked;
 			}
 			return false;
 		}
 		set
 		{
-			bool applyPropertiesEnabled = ApplyPropertiesEnabled;
-			if (value == applyPropertiesEnabled)
+			if (value == ApplyPropertiesEnabled)
 			{
 				return;
 			}
@@ -118,7 +117,7 @@ public class MixedMode : ModeBase, IMixedMode
 					assignPropertiesProvider.Enabled = (assignPropertiesProvider.Checked = true);
 				}
 			}
-			else if (!value)
+			else
 			{
 				// Switching off dereferences the provider with no null check, so a provider must
 				// be present whenever the property reads true.
@@ -332,61 +331,57 @@ public class MixedMode : ModeBase, IMixedMode
 		{
 			mouseOverInstrument.Select(processParents: false);
 		}
-		InstrumentCore[] array = Container_Int.Selection.ToArray();
-		List<InstrumentCore> list = new List<InstrumentCore>();
-		InstrumentCore[] array2 = array;
-		foreach (InstrumentCore instrumentCore2 in array2)
+		InstrumentCore[] selection = Container_Int.Selection.ToArray();
+		List<InstrumentCore> ancestors = new List<InstrumentCore>();
+		foreach (InstrumentCore selected in selection)
 		{
-			instrumentCore = instrumentCore2.Parent as InstrumentCore;
-			if (!list.Contains(instrumentCore))
+			instrumentCore = selected.Parent as InstrumentCore;
+			if (!ancestors.Contains(instrumentCore))
 			{
-				list.Add(instrumentCore);
+				ancestors.Add(instrumentCore);
 			}
 		}
-		if (list.Count > 1)
+		if (ancestors.Count > 1)
 		{
 			// The parent chains are walked upward round by round, keeping each ancestor that is
 			// reached a second time, until one shared ancestor remains or none is left.
-			while (list.Count > 1)
+			while (ancestors.Count > 1)
 			{
-				InstrumentCore[] array3 = list.ToArray();
-				list.Clear();
+				InstrumentCore[] candidates = ancestors.ToArray();
+				ancestors.Clear();
 				Dictionary<int, InstrumentCore> dictionary = new Dictionary<int, InstrumentCore>();
-				InstrumentCore[] array4 = array3;
-				for (int i = 0; i < array4.Length; i++)
+				for (int i = 0; i < candidates.Length; i++)
 				{
-					InstrumentCore instrumentCore3 = array4[i];
-					for (instrumentCore = instrumentCore3; instrumentCore != null; instrumentCore = instrumentCore.Parent as InstrumentCore)
+					for (instrumentCore = candidates[i]; instrumentCore != null; instrumentCore = instrumentCore.Parent as InstrumentCore)
 					{
 						if (!dictionary.ContainsKey(instrumentCore.UniqueID))
 						{
 							dictionary.Add(instrumentCore.UniqueID, instrumentCore);
 							continue;
 						}
-						if (!list.Contains(instrumentCore))
+						if (!ancestors.Contains(instrumentCore))
 						{
-							list.Add(instrumentCore);
+							ancestors.Add(instrumentCore);
 						}
 						break;
 					}
 				}
 			}
 		}
-		if (list.Count == 1)
+		if (ancestors.Count == 1)
 		{
-			instrumentCore = list[0];
+			instrumentCore = ancestors[0];
 		}
-		array2 = array;
-		foreach (InstrumentCore instrumentCore4 in array2)
+		foreach (InstrumentCore selected in selection)
 		{
-			InstrumentCore instrumentCore5 = instrumentCore4;
+			InstrumentCore dragItem = selected;
 			// An item whose parent differs from the common ancestor is lifted to that parent,
 			// which is selected in its place with its children deselected.
-			if (instrumentCore5.Parent != null && instrumentCore5.Parent != instrumentCore)
+			if (dragItem.Parent != null && dragItem.Parent != instrumentCore)
 			{
-				instrumentCore5.Parent?.Select(processParents: true);
-				DeselectChildren(instrumentCore5.Parent?.Childs);
-				instrumentCore5 = instrumentCore5.Parent as InstrumentCore;
+				dragItem.Parent?.Select(processParents: true);
+				DeselectChildren(dragItem.Parent?.Childs);
+				dragItem = dragItem.Parent as InstrumentCore;
 			}
 			// Selection climbs toward the root until a drag provider that allows child drag is
 			// reached and the current item may be dragged; such an item stays selected so the drag
@@ -397,25 +392,25 @@ public class MixedMode : ModeBase, IMixedMode
 				{
 					instrumentCore.Select(processParents: true);
 					DeselectChildren(instrumentCore.Childs);
-					instrumentCore5 = instrumentCore;
+					dragItem = instrumentCore;
 					instrumentCore = instrumentCore.Parent as InstrumentCore;
 				}
 				else if (!dragDropProvider.AllowChildDrag)
 				{
 					instrumentCore.Select(processParents: true);
 					DeselectChildren(instrumentCore.Childs);
-					instrumentCore5 = instrumentCore;
+					dragItem = instrumentCore;
 					instrumentCore = instrumentCore.Parent as InstrumentCore;
 				}
 				else
 				{
-					if (instrumentCore5 != null && instrumentCore5.IsAllowDrag && InstrumentationProcessControl.IsInstrumentDragAllowed(instrumentCore5))
+					if (dragItem != null && dragItem.IsAllowDrag && InstrumentationProcessControl.IsInstrumentDragAllowed(dragItem))
 					{
 						break;
 					}
 					instrumentCore.Select(processParents: true);
 					DeselectChildren(instrumentCore.Childs);
-					instrumentCore5 = instrumentCore;
+					dragItem = instrumentCore;
 					instrumentCore = instrumentCore.Parent as InstrumentCore;
 				}
 			}
@@ -449,18 +444,18 @@ public class MixedMode : ModeBase, IMixedMode
 		region = InstrRegionType.None;
 		// Unlike locked mode, borders also need resizing to be allowed in general, and a miss or
 		// an unselected hit turns them off.
-		bool flag = !StateReference.DraggingInsideContainer && !StateReference.DragStarted && StateReference.CurrentRubberBand == null && !InstrumentSelectorItemSelected && InstrumentationProcessControl.IsResizingAllowed(null);
-		IMessageProcessing message = QueryHitPointRecursive(Container_Int.ToplevelInstruments, point, flag, ref region);
+		bool considerResizeBorder = !StateReference.DraggingInsideContainer && !StateReference.DragStarted && StateReference.CurrentRubberBand == null && !InstrumentSelectorItemSelected && InstrumentationProcessControl.IsResizingAllowed(null);
+		IMessageProcessing message = QueryHitPointRecursive(Container_Int.ToplevelInstruments, point, considerResizeBorder, ref region);
 		InstrumentCore ic = (InstrumentCore)message;
-		if (flag)
+		if (considerResizeBorder)
 		{
 			if (ic == null || !ic.IsSelected())
 			{
-				flag = false;
+				considerResizeBorder = false;
 			}
 			else if (InstrumentationProcessControl != null)
 			{
-				flag = InstrumentationProcessControl.IsResizingAllowed(ic);
+				considerResizeBorder = InstrumentationProcessControl.IsResizingAllowed(ic);
 			}
 		}
 		if (!IsResizeBorderRegion(region))
@@ -468,15 +463,15 @@ public class MixedMode : ModeBase, IMixedMode
 			// Both arguments are the point's X; the stab finds selected instruments whose
 			// horizontal span contains it, and the last entry is checked first.
 			List<InstrumentCore> list = Container_Int.SelectionTree.Stab(point.X, point.X);
-			for (int num = list.Count - 1; num >= 0; num--)
+			for (int i = list.Count - 1; i >= 0; i--)
 			{
-				InstrumentCore instrumentCore = list[num];
-				if (!(ic == instrumentCore) && flag && instrumentCore.ResizeBorder != null)
+				InstrumentCore instrumentCore = list[i];
+				if (ic != instrumentCore && considerResizeBorder && instrumentCore.ResizeBorder != null)
 				{
-					InstrRegionType instrRegionType = instrumentCore.ResizeBorder.QueryHitPoint(point, insideOnly: true);
-					if (IsResizeBorderRegion(instrRegionType))
+					InstrRegionType borderRegion = instrumentCore.ResizeBorder.QueryHitPoint(point, insideOnly: true);
+					if (IsResizeBorderRegion(borderRegion))
 					{
-						region = instrRegionType;
+						region = borderRegion;
 						ic = instrumentCore;
 						message = ic;
 						break;
@@ -497,18 +492,18 @@ public class MixedMode : ModeBase, IMixedMode
 	/// </summary>
 	protected internal override void UpdateCursor(InstrumentCore ic, InstrRegionType region, Point mousePos)
 	{
-		bool flag;
+		bool overEmptyOrGrabber;
 		switch (region)
 		{
 		case InstrRegionType.None:
 		case InstrRegionType.IGrabber:
-			flag = true;
+			overEmptyOrGrabber = true;
 			break;
 		default:
-			flag = false;
+			overEmptyOrGrabber = false;
 			break;
 		}
-		if (flag && ApplyPropertiesEnabled)
+		if (overEmptyOrGrabber && ApplyPropertiesEnabled)
 		{
 			UpdateCursor(assignPropertiesProvider.Cursor);
 			return;
