@@ -96,7 +96,7 @@ namespace torneTec.Visualization.Layouter._internal
             {
                 // The drop position is recorded before the new-instrument list is built.
                 uipMode.StateReference.DropPoint = Cursor.Position;
-                var defInst = uipMode.DragAndDropManager.GetDefaultInstrument(data);
+                var defaultInstrument = uipMode.DragAndDropManager.GetDefaultInstrument(data);
                 // Dispose of the previous connect item and separator so repeated calls do not
                 // stack duplicates.
                 if (menuItemDropDownList != null)
@@ -115,15 +115,13 @@ namespace torneTec.Visualization.Layouter._internal
                 // instrument.
                 if (!forInstruments)
                 {
-                    var bigFont = new System.Drawing.Font(menuItemDropDownList.Font, System.Drawing.FontStyle.Bold);
-                    menuItemDropDownList.Font = bigFont;
+                    menuItemDropDownList.Font = new System.Drawing.Font(menuItemDropDownList.Font, System.Drawing.FontStyle.Bold);
                 }
 
                 Items.Insert(0, menuItemDropDownList);
                 Items.Insert(1, menuItemDropDownSeparator);
 
-                var doctabInst = false;
-                menuItemDropDownList.DropDown = uipMode.DragAndDropManager.GetDropList(defInst, data, out doctabInst);
+                menuItemDropDownList.DropDown = uipMode.DragAndDropManager.GetDropList(defaultInstrument, data, out _);
                 return;
             }
 

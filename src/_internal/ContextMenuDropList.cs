@@ -35,28 +35,28 @@ namespace torneTec.Visualization.Layouter._internal {
                 this.CleanupItems();
                 // The default entry comes first, then a separator, then the sorted candidates. The
                 // method returns true only if at least one clickable entry was added.
-                var tmp = new ToolStripMenuItem();
+                var menuItem = new ToolStripMenuItem();
                 if (this.defaultInstrument != null) {
                     // This bold font is reset to null in CleanupItems when the menu is rebuilt.
-                    tmp.Font = new System.Drawing.Font(tmp.Font, System.Drawing.FontStyle.Bold);
-                    tmp.Name = this.defaultInstrument.DisplayName;
-                    tmp.Text = this.defaultInstrument.DisplayName;
-                    tmp.Click += this.MenuItemClickedUnknownData;
-                    tmp.Tag = this.defaultInstrument;
+                    menuItem.Font = new System.Drawing.Font(menuItem.Font, System.Drawing.FontStyle.Bold);
+                    menuItem.Name = this.defaultInstrument.DisplayName;
+                    menuItem.Text = this.defaultInstrument.DisplayName;
+                    menuItem.Click += this.MenuItemClickedUnknownData;
+                    menuItem.Tag = this.defaultInstrument;
                     if (this.defaultInstrument.Icon != null) {
-                        tmp.Image = this.GetIconImage(this.defaultInstrument.Icon);
+                        menuItem.Image = this.GetIconImage(this.defaultInstrument.Icon);
                     }
 
-                    this.Items.Add(tmp);
+                    this.Items.Add(menuItem);
                     retVal = true;
                 } else {
-                    tmp = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_DEFAULT) { Enabled = false };
-                    this.Items.Add(tmp);
+                    menuItem = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_DEFAULT) { Enabled = false };
+                    this.Items.Add(menuItem);
                 }
                 this.Items.Add(new ToolStripSeparator());
 
-                // The first element of the list is skipped and never shown in the lower part. Line
-                // 33 guarantees at least one element, so the range is never negative: 4 elements
+                // The first element of the list is skipped and never shown in the lower part. The
+                // count check above guarantees at least one element, so the range is never negative: 4 elements
                 // give 3 candidates, and 1 element gives an empty list and the "no favorite"
                 // entry.
                 var instrumentList = instruments.GetRange(1, instruments.Count - 1);
@@ -85,28 +85,28 @@ namespace torneTec.Visualization.Layouter._internal {
                         // The default instrument already heads the menu in bold, so it is not
                         // listed a second time. The comparison is by reference.
                         if (addInstr && this.defaultInstrument != instrument) {
-                            tmp = new ToolStripMenuItem
+                            menuItem = new ToolStripMenuItem
                             {
                                 Name = instrument.DisplayName,
                                 Text = instrument.DisplayName
                             };
-                            tmp.Click += this.MenuItemClickedUnknownData;
-                            tmp.Tag = instrument;
+                            menuItem.Click += this.MenuItemClickedUnknownData;
+                            menuItem.Tag = instrument;
                             if (instrument.Icon != null) {
-                                tmp.Image = this.GetIconImage(instrument.Icon);
+                                menuItem.Image = this.GetIconImage(instrument.Icon);
                             }
-                            this.Items.Add(tmp);
+                            this.Items.Add(menuItem);
                             listEmpty = false;
                             retVal = true;
                         }
                     }
                     if (listEmpty) {
-                        tmp = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
-                        this.Items.Add(tmp);
+                        menuItem = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
+                        this.Items.Add(menuItem);
                     }
                 } else {
-                    tmp = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
-                    this.Items.Add(tmp);
+                    menuItem = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
+                    this.Items.Add(menuItem);
                 }
                 this.ResumeLayout(false);
             }
@@ -117,22 +117,22 @@ namespace torneTec.Visualization.Layouter._internal {
             var retVal = false;
             this.SuspendLayout();
             this.CleanupItems();
-            var tmp = new ToolStripMenuItem();
+            var menuItem = new ToolStripMenuItem();
             if (this.defaultInstrument != null) {
-                tmp.Font = new System.Drawing.Font(tmp.Font, System.Drawing.FontStyle.Bold);
-                tmp.Name = this.defaultInstrument.DisplayName;
-                tmp.Text = this.defaultInstrument.DisplayName;
-                tmp.Click += this.MenuItemClicked;
-                tmp.Tag = this.defaultInstrument;
+                menuItem.Font = new System.Drawing.Font(menuItem.Font, System.Drawing.FontStyle.Bold);
+                menuItem.Name = this.defaultInstrument.DisplayName;
+                menuItem.Text = this.defaultInstrument.DisplayName;
+                menuItem.Click += this.MenuItemClicked;
+                menuItem.Tag = this.defaultInstrument;
                 if (this.defaultInstrument.Icon != null) {
-                    tmp.Image = this.GetIconImage(this.defaultInstrument.Icon);
+                    menuItem.Image = this.GetIconImage(this.defaultInstrument.Icon);
                 }
 
-                this.Items.Add(tmp);
+                this.Items.Add(menuItem);
                 retVal = true;
             } else {
-                tmp = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_DEFAULT) { Enabled = false };
-                this.Items.Add(tmp);
+                menuItem = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_DEFAULT) { Enabled = false };
+                this.Items.Add(menuItem);
             }
             this.Items.Add(new ToolStripSeparator());
 
@@ -160,28 +160,28 @@ namespace torneTec.Visualization.Layouter._internal {
                         }
                     }
                     if (addInstrument && this.defaultInstrument != instrument) {
-                        tmp = new ToolStripMenuItem
+                        menuItem = new ToolStripMenuItem
                         {
                             Name = instrument.DisplayName,
                             Text = instrument.DisplayName
                         };
-                        tmp.Click += this.MenuItemClicked;
-                        tmp.Tag = instrument;
+                        menuItem.Click += this.MenuItemClicked;
+                        menuItem.Tag = instrument;
                         if (instrument.Icon != null) {
-                            tmp.Image = this.GetIconImage(instrument.Icon);
+                            menuItem.Image = this.GetIconImage(instrument.Icon);
                         }
-                        this.Items.Add(tmp);
+                        this.Items.Add(menuItem);
                         listEmpty = false;
                         retVal = true;
                     }
                 }
                 if (listEmpty) {
-                    tmp = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
-                    this.Items.Add(tmp);
+                    menuItem = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
+                    this.Items.Add(menuItem);
                 }
             } else {
-                tmp = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
-                this.Items.Add(tmp);
+                menuItem = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
+                this.Items.Add(menuItem);
             }
             this.ResumeLayout(false);
             return retVal;
@@ -216,29 +216,29 @@ namespace torneTec.Visualization.Layouter._internal {
                                 }
                             }
                             if (addInstr && this.defaultInstrument != instrument) {
-                                var tmp = new ToolStripMenuItem
+                                var menuItem = new ToolStripMenuItem
                                 {
                                     Name = instrument.DisplayName,
                                     Text = instrument.DisplayName
                                 };
-                                tmp.Click += this.MenuItemClickedChangeType;
-                                tmp.Tag = instrument;
+                                menuItem.Click += this.MenuItemClickedChangeType;
+                                menuItem.Tag = instrument;
                                 if (instrument.Icon != null) {
-                                    tmp.Image = this.GetIconImage(instrument.Icon);
+                                    menuItem.Image = this.GetIconImage(instrument.Icon);
                                 }
-                                this.Items.Add(tmp);
+                                this.Items.Add(menuItem);
                                 listEmpty = false;
                             }
                         }
                         if (listEmpty) {
-                            var tmp = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
-                            this.Items.Add(tmp);
+                            var menuItem = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
+                            this.Items.Add(menuItem);
                         }
                         VariableHelpers.Release(variableInfos);
                     }
                 } else {
-                    var tmp = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
-                    this.Items.Add(tmp);
+                    var menuItem = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
+                    this.Items.Add(menuItem);
                 }
             }
             this.ResumeLayout(false);
@@ -257,8 +257,8 @@ namespace torneTec.Visualization.Layouter._internal {
                     this.AddInstruments(this.uipMode.InstrumentSelector.FavoriteInstruments.ToArray(), variableInfos, this.Items, this.MenuItemClickedCopyToInstrument);
                     var favoriteFound = this.Items.Count > 0;
                     if (this.Items.Count == 0) {
-                        var tmp = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
-                        this.Items.Add(tmp);
+                        var menuItem = new ToolStripMenuItem(UipBase.Properties.Resources.DROPLIST_NO_FAVORITE) { Enabled = false };
+                        this.Items.Add(menuItem);
                     }
                     this.Items.Add(new ToolStripSeparator());
 
@@ -280,7 +280,7 @@ namespace torneTec.Visualization.Layouter._internal {
             this.ResumeLayout(false);
         }
 
-        private void AddInstruments(ILibraryElement[] libElements, IVaVariableInfos vvi, ToolStripItemCollection item, EventHandler eventHandler) {
+        private void AddInstruments(ILibraryElement[] libElements, IVaVariableInfos vvi, ToolStripItemCollection items, EventHandler eventHandler) {
             // An empty element array or an empty variable set adds nothing.
             if (libElements.Length > 0 && vvi.Count > 0) {
                 foreach (var instrument in libElements) {
@@ -297,24 +297,24 @@ namespace torneTec.Visualization.Layouter._internal {
                         }
                     }
                     if (addInstr && this.defaultInstrument != instrument) {
-                        var tmp = new ToolStripMenuItem
+                        var menuItem = new ToolStripMenuItem
                         {
                             Name = instrument.DisplayName,
                             Text = instrument.DisplayName
                         };
-                        tmp.Click += eventHandler;
-                        tmp.Tag = instrument;
+                        menuItem.Click += eventHandler;
+                        menuItem.Tag = instrument;
                         if (instrument.Icon != null) {
-                            tmp.Image = this.GetIconImage(instrument.Icon);
+                            menuItem.Image = this.GetIconImage(instrument.Icon);
                         }
-                        item.Add(tmp);
+                        items.Add(menuItem);
                     }
                 }
             }
         }
 
-        private void AddLibrary(IInstrumentLibrary lib, IVaVariableInfos vvi, ToolStripItemCollection item, EventHandler eventHandler) {
-            this.AddInstruments(lib.LibraryElements, vvi, item, eventHandler);
+        private void AddLibrary(IInstrumentLibrary lib, IVaVariableInfos vvi, ToolStripItemCollection items, EventHandler eventHandler) {
+            this.AddInstruments(lib.LibraryElements, vvi, items, eventHandler);
         }
 
         private void AddToUndoStack(IUndoStack undoStack, InstrumentManager container, InstrumentCore ic) {
@@ -416,8 +416,8 @@ namespace torneTec.Visualization.Layouter._internal {
         }
 
         private void MenuItemClicked(object sender, EventArgs e) {
-            if (sender is ToolStripMenuItem def) {
-                var defInstrument = (ILibraryElement)def.Tag;
+            if (sender is ToolStripMenuItem menuItem) {
+                var defInstrument = (ILibraryElement)menuItem.Tag;
                 var mousePos = this.uipMode.StateReference.DropPoint;
                 // This uses the same (-1, -1) convention as GetCreationRectangle: the drop rect
                 // already includes scrolling, so the offset is subtracted before it is added below.
@@ -473,8 +473,8 @@ namespace torneTec.Visualization.Layouter._internal {
                         if (listInstruments.Count == 1) {
                             newInstrument = listInstruments[0];
                         }
-                    } else if (newInstrument is ISelectionList l) {
-                        newInstrument = l.GetItem(0);
+                    } else if (newInstrument is ISelectionList selection) {
+                        newInstrument = selection.GetItem(0);
                     }
 
                     container.UseUndoStack = undoState;
@@ -482,16 +482,16 @@ namespace torneTec.Visualization.Layouter._internal {
                         // A connection serializer is added for the duration of the undo recording.
                         // It is removed by taking the last index, which assumes nothing else was
                         // appended meanwhile.
-                        IConnectionSerializer temp = new ConnectionSerializer();
-                        container.Client.AddComponent(temp);
+                        IConnectionSerializer connectionSerializer = new ConnectionSerializer();
+                        container.Client.AddComponent(connectionSerializer);
                         var undoStack = container.StartUndoStack(UipBase.Properties.Resources.UNDO_InstrumentCreate);
                         // StartUndoStack can return null, in which case nothing is recorded.
                         if (undoStack != null) {
                             if (newInstrument is InstrumentCore ic) {
                                 this.AddToUndoStack(undoStack, container, ic);
-                            } else if (newInstrument is List<InstrumentCore> listLicI) {
-                                foreach (var licI in listLicI) {
-                                    this.AddToUndoStack(undoStack, container, licI);
+                            } else if (newInstrument is List<InstrumentCore> instruments) {
+                                foreach (var instrument in instruments) {
+                                    this.AddToUndoStack(undoStack, container, instrument);
                                 }
                             }
                             undoStack.StopRecording();
@@ -510,15 +510,15 @@ namespace torneTec.Visualization.Layouter._internal {
                 this.uipMode.DragAndDropManager.ReleaseCurrentVariableInfos();
                 container.FinishCreatingInstruments();
                 container.UseUndoStack = undoState;
-                if (def.Owner != null) {
-                    def.Owner.Visible = false;
-                    ((ContextMenuStrip)def.Owner).Close();
+                if (menuItem.Owner != null) {
+                    menuItem.Owner.Visible = false;
+                    ((ContextMenuStrip)menuItem.Owner).Close();
                 }
             }
         }
 
         private void MenuItemClickedChangeType(object sender, EventArgs e) {
-            if (sender is ToolStripMenuItem def) {
+            if (sender is ToolStripMenuItem menuItem) {
                 var changeInstrumentsList = new List<InstrumentCore>();
                 // The instruments stored when the menu was built take precedence. The current
                 // selection is used only when none were stored.
@@ -527,22 +527,22 @@ namespace torneTec.Visualization.Layouter._internal {
                 // coordinates. Later code expects DropPoint in screen coordinates and converts it
                 // back.
                 this.uipMode.StateReference.DropPoint = ((Control)this.uipMode.Container_Int.ContainerWindow).PointToScreen(this.uipMode.StateReference.RBDownPoint);
-                var defInstrument = (ILibraryElement)def.Tag;
+                var defInstrument = (ILibraryElement)menuItem.Tag;
                 this.uipMode.Container_Int.ChangeType(changeInstrumentsList.ToArray(), defInstrument);
-                if (def.Owner != null) {
-                    def.Owner.Visible = false;
-                    ((ContextMenuStrip)def.Owner).Close();
+                if (menuItem.Owner != null) {
+                    menuItem.Owner.Visible = false;
+                    ((ContextMenuStrip)menuItem.Owner).Close();
                 }
             }
         }
 
         private void MenuItemClickedCopyToInstrument(object sender, EventArgs e) {
-            if (sender is ToolStripMenuItem def) {
+            if (sender is ToolStripMenuItem menuItem) {
                 var changeInstrumentsList = new List<InstrumentCore>();
                 changeInstrumentsList.AddRange(((IEnumerable<InstrumentCore>)this.sourceInstruments) ?? this.uipMode.Container_Int.Selection.ToArray());
                 var variableInfos = VariableHelpers.GetVariablesFromInstruments(changeInstrumentsList.ToArray(), true, true);
                 if (variableInfos != null) {
-                    var libEle = (ILibraryElement) def.Tag;
+                    var libEle = (ILibraryElement) menuItem.Tag;
                     if (libEle != null) {
                         // This mirrors the multiple-creation rule: 6 variables and MaxConnections
                         // 2 give several instruments, while 2 variables or MaxConnections -1 give
@@ -566,8 +566,8 @@ namespace torneTec.Visualization.Layouter._internal {
                             var newInstrument = libEle.CreateInstrument(this.uipMode.Container_Int, rect) as InstrumentCore;
                             // Only connectable instruments receive the copied variables. Other
                             // instruments are created without connections.
-                            if (newInstrument is IConnectableInstrument ci) {
-                                ci.ConnectionObject?.ConnectWithVariables(variableInfos);
+                            if (newInstrument is IConnectableInstrument connectable) {
+                                connectable.ConnectionObject?.ConnectWithVariables(variableInfos);
                             }
                         }
                     }
@@ -577,8 +577,8 @@ namespace torneTec.Visualization.Layouter._internal {
         }
 
         private void MenuItemClickedUnknownData(object sender, EventArgs e) {
-            if (sender is ToolStripMenuItem def) {
-                var defInstrument = (ILibraryElement)def.Tag;
+            if (sender is ToolStripMenuItem menuItem) {
+                var defInstrument = (ILibraryElement)menuItem.Tag;
                 var rect = this.GetCreationRectangle(defInstrument.DefaultSize);
                 var container = this.uipMode.Container_Int;
                 var undoState = container.UseUndoStack;
@@ -590,11 +590,11 @@ namespace torneTec.Visualization.Layouter._internal {
                     // A drag event is built from the stored raw data at the drop point, so that
                     // the new instrument can take the data as if it had been dropped on it.
                     var args = new DragEventArgs((IDataObject)this.unknownData, 0, this.uipMode.StateReference.DropPoint.X, this.uipMode.StateReference.DropPoint.Y, DragDropEffects.Scroll | DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.Link);
-                    if (newInstrument is IDropTarget dt) {
+                    if (newInstrument is IDropTarget dropTarget) {
                         // DragEnter is sent before DragDrop, in the same order as a real drag
                         // operation.
-                        dt.OnDragEnter(args);
-                        dt.OnDragDrop(args);
+                        dropTarget.OnDragEnter(args);
+                        dropTarget.OnDragDrop(args);
                     }
                 }
                 container.CreatedInstrumentReadyForVarDrop -= this.uipMode.OnCreateInstrumentVarDrop;
@@ -604,8 +604,8 @@ namespace torneTec.Visualization.Layouter._internal {
                 // The caller's undo setting is restored after creation, so this creation itself is
                 // not recorded.
                 container.UseUndoStack = undoState;
-                def.Owner.Visible = false;
-                ((ContextMenuStrip)def.Owner).Close();
+                menuItem.Owner.Visible = false;
+                ((ContextMenuStrip)menuItem.Owner).Close();
             }
         }
     }

@@ -100,11 +100,11 @@ public sealed class ContextMenuGroup : ContextMenuStrip
         var topLevelGroups = new List<GroupInstrumentCore>();
 
         // Without the full feature set no groups are returned, so ungrouping is never offered.
-        if (this.InstrumentManager is { } im && VisualizationFeatures.Full)
+        if (this.InstrumentManager is { } instrumentManager && VisualizationFeatures.Full)
         {
-            if (im.Selection is { } s && s.Count > 0)
+            if (instrumentManager.Selection is { } selection && selection.Count > 0)
             {
-                foreach (var inst in s)
+                foreach (var inst in selection)
                 {
                     // Only valid groups without a parent are taken, so nested groups inside a
                     // selected group are left for their own parent to handle.

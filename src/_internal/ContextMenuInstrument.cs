@@ -93,13 +93,13 @@ namespace torneTec.Visualization.Layouter._internal
             if (processControl != null &&
               processControl.IsVariablePasteAllowed(hitInstrument))
             {
-              IConnectionObject connetionObject =
+              IConnectionObject connectionObject =
                 (hitInstrument as IConnectableInstrument)?.ConnectionObject;
 
-              if (connetionObject != null)
+              if (connectionObject != null)
               {
                 menuItemPasteVariables.Enabled =
-                  connetionObject.VariablesAreSupportedAsMainVariable(varInfos);
+                  connectionObject.VariablesAreSupportedAsMainVariable(varInfos);
               }
             }
           }
@@ -132,14 +132,14 @@ namespace torneTec.Visualization.Layouter._internal
 
       if (VisualizationFeatures.Full)
       {
-        List<KeyValuePair<InstrumentCore, IVaVariableInfos>> varInfosDictionary =
+        List<KeyValuePair<InstrumentCore, IVaVariableInfos>> varInfosByInstrument =
           VariableHelpers.GetVariablesForInstruments(selectedInstruments.ToArray(), false, true);
 
-        if (varInfosDictionary.Count > 0 && !(this.uipMode is ILockedMode))
+        if (varInfosByInstrument.Count > 0 && !(this.uipMode is ILockedMode))
         {
-          if (varInfosDictionary.Count > 0)
+          if (varInfosByInstrument.Count > 0)
           {
-            InstrumentCore[] instCore = varInfosDictionary.ToArray().Select(i =>
+            InstrumentCore[] instrumentsWithVariables = varInfosByInstrument.ToArray().Select(i =>
             {
               return i.Key;
             }).ToArray();
@@ -147,7 +147,7 @@ namespace torneTec.Visualization.Layouter._internal
             // we need a complete new context menu
             // so it does not contain the instrument where we copy TO and FROM
             ContextMenuStrip copyToContextMenu =
-              this.uipMode.GetDropListCopyToInstrument(instCore);
+              this.uipMode.GetDropListCopyToInstrument(instrumentsWithVariables);
 
             if (copyToContextMenu != null && copyToContextMenu.Items.Count > 0)
             {
@@ -158,9 +158,9 @@ namespace torneTec.Visualization.Layouter._internal
             // Change To is offered only for top-level instruments that are not groups. The filter
             // runs after the Copy To list is built, so Copy To still covers every instrument with
             // variables.
-            instCore = instCore.Where(i => i.Parent == null && !(i is IGroupInstrumentCore)).ToArray();
+            instrumentsWithVariables = instrumentsWithVariables.Where(i => i.Parent == null && !(i is IGroupInstrumentCore)).ToArray();
 
-            ContextMenuStrip contextMenu = uipMode.GetContextMenuDropListChangeTo(instCore);
+            ContextMenuStrip contextMenu = uipMode.GetContextMenuDropListChangeTo(instrumentsWithVariables);
             if (contextMenu != null && contextMenu.Items.Count > 0)
             {
               menuItemChangeTo.Enabled = contextMenu.Enabled;
@@ -189,14 +189,14 @@ namespace torneTec.Visualization.Layouter._internal
 
       foreach (InstrumentCore instrument in selectedInstruments)
       {
-        if (instrument is IConnectableInstrument instCore)
+        if (instrument is IConnectableInstrument connectable)
         {
-          if (instCore.ConnectionObject != null)
+          if (connectable.ConnectionObject != null)
           {
-            IVaVariableInfos varInfos = instCore.ConnectionObject.SelectedVariables;
+            IVaVariableInfos varInfos = connectable.ConnectionObject.SelectedVariables;
             if (varInfos != null && varInfos.Count > 0)
             {
-              if (instCore.ConnectionObject != null)
+              if (connectable.ConnectionObject != null)
               {
                 if (processControl != null &&
                   processControl.IsVariableDeleteAllowed(hitInstrument))
@@ -595,13 +595,13 @@ namespace torneTec.Visualization.Layouter._internal
 
       if (selection != null && selection.Count > 0)
       {
-        IInstrumentCore hitInstCore = selection.GetItem(0);
+        IInstrumentCore firstInstrument = selection.GetItem(0);
 
         InstrumentAttributes instrumentAttributes =
-          hitInstCore.InstrumentAttributes as InstrumentAttributes;
+          firstInstrument.InstrumentAttributes as InstrumentAttributes;
         if (instrumentAttributes != null)
         {
-          bool multiselection = hitInstCore.AddVariableMultiConnections;
+          bool multiselection = firstInstrument.AddVariableMultiConnections;
 
           List<VaVariableCharacteristicsConstants> filter =
            instrumentAttributes.SupportedMainVariable?.VariableCharacteristics?.ToList();

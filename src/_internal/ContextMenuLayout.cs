@@ -102,11 +102,11 @@ namespace torneTec.Visualization.Layouter._internal
             {
                 if (this.uipMode.IsPasteVariableSupported)
                 {
-                    IVaVariableInfos vVI = this.uipMode.DragAndDropManager.GetVariableInfos(Clipboard.GetDataObject());
+                    IVaVariableInfos vaVariableInfos = this.uipMode.DragAndDropManager.GetVariableInfos(Clipboard.GetDataObject());
 
-                    if (vVI != null)
+                    if (vaVariableInfos != null)
                     {
-                        this.AssignPasteVariablesEntry(vVI);
+                        this.AssignPasteVariablesEntry(vaVariableInfos);
                     }
                 }
             }

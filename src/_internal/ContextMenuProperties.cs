@@ -104,14 +104,14 @@ namespace torneTec.Visualization.Layouter._internal
         /// </summary>
         private void InitializeComponent()
         {
-            ComponentResourceManager cultureInfo = new ComponentResourceManager(typeof(ContextMenuProperties));
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(ContextMenuProperties));
             this.menuItemProperties = new ToolStripMenuItem();
             this.menuItemInstrumentProperties = new ToolStripMenuItem();
             this.SuspendLayout();
             // 
             // toolStripMenuItemProperties
             // 
-            cultureInfo.ApplyResources(this.menuItemProperties, "toolStripMenuItemProperties");
+            resources.ApplyResources(this.menuItemProperties, "toolStripMenuItemProperties");
             this.menuItemProperties.Image = UipBase.Properties.Resources.propertiesToolStripMenuItem_Image;
             this.menuItemProperties.Name = "toolStripMenuItemProperties";
             this.menuItemProperties.Click += this.MenuItemProperties_Click;
@@ -119,7 +119,7 @@ namespace torneTec.Visualization.Layouter._internal
             // 
             // toolStripMenuItemInstrumentProperties
             // 
-            cultureInfo.ApplyResources(this.menuItemInstrumentProperties, "toolStripMenuItemInstrumentProperties");
+            resources.ApplyResources(this.menuItemInstrumentProperties, "toolStripMenuItemInstrumentProperties");
             this.menuItemInstrumentProperties.Image = UipBase.Properties.Resources.propertiesToolStripMenuItem_Image;
             this.menuItemInstrumentProperties.Name = "toolStripMenuItemInstrumentProperties";
             this.menuItemInstrumentProperties.Click += this.MenuItemProperties_Click;
@@ -129,7 +129,7 @@ namespace torneTec.Visualization.Layouter._internal
             this.Items.AddRange(new ToolStripItem[] {
             this.menuItemProperties,
             this.menuItemInstrumentProperties});
-            cultureInfo.ApplyResources(this, "$this");
+            resources.ApplyResources(this, "$this");
             this.ResumeLayout(false);
         }
 

@@ -47,9 +47,9 @@ namespace torneTec.Visualization.Layouter._internal
                 return;
             }
 
-            foreach (IInstrumentCore instCore in instrumentList)
+            foreach (IInstrumentCore instrument in instrumentList)
             {
-                if (instCore is IConnectableInstrument uip)
+                if (instrument is IConnectableInstrument connectableInstrument)
                 {
                     // The "current" menu text stands for the current source and is passed on as an
                     // empty string.
@@ -59,17 +59,17 @@ namespace torneTec.Visualization.Layouter._internal
                     // source.
                     if (this.source == Resources.SWITCHDATASOURCE_MENU_ALL)
                     {
-                        uip.ConnectionObject.SwitchVariables(targetStr);
+                        connectableInstrument.ConnectionObject.SwitchVariables(targetStr);
                     }
                     else
                     {
-                        uip.ConnectionObject.SwitchVariables(sourceStr, targetStr);
+                        connectableInstrument.ConnectionObject.SwitchVariables(sourceStr, targetStr);
                     }
                 }
 
                 // Children are walked whether or not the parent is connectable, so nested
                 // instruments are also switched; a null child list ends that branch.
-                this.SwitchDataSourceInInstruments(instCore.Childs);
+                this.SwitchDataSourceInInstruments(instrument.Childs);
             }
         }
     }

@@ -135,8 +135,8 @@ namespace torneTec.Visualization.Layouter._internal
                         foreach (IVaVariableInfo variableInfo in connectableInstrument.ConnectionObject.ConnectedVariables)
                         {
                             // Determine if Variable is of type recorded
-                            if (variableInfo is not IVaRecordedVariableInfo variableInfoNotNull ||
-                                string.IsNullOrEmpty(variableInfoNotNull.FileName) ||
+                            if (variableInfo is not IVaRecordedVariableInfo recordedVariableInfo ||
+                                string.IsNullOrEmpty(recordedVariableInfo.FileName) ||
                                 variableInfo.VariableCharacteristics == VaVariableCharacteristicsConstants.VaVariableCharacteristicRecordedSignal)
                             {
                                 // Variable is not recorded or does not have a filename
@@ -171,15 +171,15 @@ namespace torneTec.Visualization.Layouter._internal
                             if (variableInfo is not IVariablePathSerialization serializable || !serializable.IsMappingVariableInfo || serializable.IsMappingResolvedToVariable)
                             {
                                 // Determine if Variable is of type recorded
-                                if (variableInfo is IVaRecordedVariableInfo variableInfoNotNull &&
-                                    !string.IsNullOrEmpty(variableInfoNotNull.FileName) &&
+                                if (variableInfo is IVaRecordedVariableInfo recordedVariableInfo &&
+                                    !string.IsNullOrEmpty(recordedVariableInfo.FileName) &&
                                     variableInfo.VariableCharacteristics != VaVariableCharacteristicsConstants.VaVariableCharacteristicRecordedSignal)
                                 {
                                     // Each file name is added only once; the int value is always 0
                                     // and is never read.
-                                    if (!toFill.ContainsKey(variableInfoNotNull.FileName))
+                                    if (!toFill.ContainsKey(recordedVariableInfo.FileName))
                                     {
-                                        toFill.Add(variableInfoNotNull.FileName, 0);
+                                        toFill.Add(recordedVariableInfo.FileName, 0);
                                     }
                                 }
                                 else
@@ -206,8 +206,8 @@ namespace torneTec.Visualization.Layouter._internal
                     if ((target != sourceName) && (parentItem.Name != target))
                     {
                         // Target do not have the same name as the source
-                        SwitchDataSourceItem sourceItem = new(sourceName, target, container.ToplevelInstruments);
-                        parentItem.Add(sourceItem);
+                        SwitchDataSourceItem targetItem = new(sourceName, target, container.ToplevelInstruments);
+                        parentItem.Add(targetItem);
                     }
                 }
             }

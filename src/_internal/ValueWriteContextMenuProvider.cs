@@ -17,17 +17,17 @@ namespace torneTec.Visualization.Layouter._internal
             if (uipMode.InstrumentationProcessControl != null && uipMode.InstrumentationProcessControl.IsAdjustValuesAllowed())
             {
                 // This assumes the adjust-values menu's first item is a ToolStripMenuItem. The
-                // cast throws if that menu is not a ToolStrip or has no items.
-                var contextMenu = ((ToolStrip)uipMode.GetContextMenuAdjustValues(false)).Items[0] as ToolStripMenuItem;
-                if (contextMenu != null)
+                // indexer throws if that menu has no items.
+                var adjustValuesItem = uipMode.GetContextMenuAdjustValues(false).Items[0] as ToolStripMenuItem;
+                if (adjustValuesItem != null)
                 {
-                    var dd = contextMenu.DropDown;
+                    var dropDown = adjustValuesItem.DropDown;
                     // Going backwards with Insert(0) keeps the original order. Adding an item to
-                    // another strip moves it out of the source dropdown, which shrinks dd.Items,
+                    // another strip moves it out of the source dropdown, which shrinks dropDown.Items,
                     // so a forward loop would skip entries.
-                    for (int i = dd.Items.Count - 1; i >= 0; i--)
+                    for (int i = dropDown.Items.Count - 1; i >= 0; i--)
                     {
-                        result.Items.Insert(0, dd.Items[i]);
+                        result.Items.Insert(0, dropDown.Items[i]);
                     }
                 }
             }
