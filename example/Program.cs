@@ -1,6 +1,6 @@
 // LayoutHost: the host's part for UipBase. One window: two layouts side by side, each with an
 // InstrumentationProcessControl, an EventSourceConfiguration and the mode (MixedMode, or LockedMode with
-// --locked) in its Client, and the host parts the jobs of shared/JOBS.md start from.
+// --locked) in its Client, and the host panes that variables, instruments and other data are dragged from.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
