@@ -423,7 +423,7 @@ namespace torneTec.Visualization.Layouter
           //drag and drop a group or a single instrument
           List<IDragDataProvider> dataProviderList = new List<IDragDataProvider>();
           InstrumentManager mic = uipMode.Container_Int;
-          List<GroupInstrumentCore> groupInstrumentManagers =
+          List<GroupInstrumentCore> draggedGroups =
             new List<GroupInstrumentCore>();
           foreach (InstrumentCore instr in mic.Selection)
           {
@@ -431,10 +431,10 @@ namespace torneTec.Visualization.Layouter
             {
               // Group instruments are flagged as being dragged for the duration of DoDragDrop and
               // reset afterwards, even when nothing was selected.
-              if (instr is GroupInstrumentCore instrgi)
+              if (instr is GroupInstrumentCore group)
               {
-                instrgi.IsLayoutDragged = true;
-                groupInstrumentManagers.Add(instrgi);
+                group.IsLayoutDragged = true;
+                draggedGroups.Add(group);
               }
               dataProviderList.Add(instr);
             }
@@ -455,11 +455,11 @@ namespace torneTec.Visualization.Layouter
             // drop or cancel has completed.
             DragDataManager.DoDragDrop(GetControlForDragAndDrop(), dataProviderList.ToArray());
           }
-          foreach (GroupInstrumentCore gi in groupInstrumentManagers)
+          foreach (GroupInstrumentCore gi in draggedGroups)
           {
             gi.IsLayoutDragged = false;
           }
-          groupInstrumentManagers.Clear();
+          draggedGroups.Clear();
           mic.DragStarted = false;
           this.CurrentDropTarget = null;
 

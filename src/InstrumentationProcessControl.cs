@@ -197,24 +197,24 @@ namespace torneTec.Visualization.Layouter
             if (uip != null)
             {
                 // There has to be a selection of at least one element
-                bool isSelectionNonEmpty = (instrumentManager.Selection.Count > 0);
+                bool copyPossible = (instrumentManager.Selection.Count > 0);
 
                 // Copy needs a non-empty selection and either mixed or locked mode; any other mode
                 // refuses it.
-                if (isSelectionNonEmpty)
+                if (copyPossible)
                 {
                     // Mixed and locked mode needed
                     if (uip is IMixedMode || uip is ILockedMode)
                     {
-                        isSelectionNonEmpty = true;
+                        copyPossible = true;
                     }
                     else
                     {
-                        isSelectionNonEmpty = false;
+                        copyPossible = false;
                     }
                 }
 
-                if (isSelectionNonEmpty)
+                if (copyPossible)
                 {
                     allowed = true;
                 }
